@@ -1,0 +1,17 @@
+using Newtonsoft.Json;
+using System.Threading.Tasks;
+using WMI;
+
+namespace SessionManager
+{
+    static class ServerResponder
+    {
+        public static async Task<string> ReplyToServer(string status, string message, int code, object data = null)
+        {
+            var response = new { status, message, data, code };
+            string jsonString = JsonConvert.SerializeObject(response);
+            return jsonString;
+        }
+
+    }
+}
