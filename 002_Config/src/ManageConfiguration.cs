@@ -70,7 +70,7 @@ namespace Config
         {
             try
             {
-                string configFilePath = Assembly.GetExecutingAssembly().Location + ".config";
+                string configFilePath = Assembly.Load("JalnoTec").Location + ".config";
 
                 if (!File.Exists(configFilePath))
                     throw new FileNotFoundException($"Config file not found at {configFilePath}");

@@ -6,6 +6,7 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using ProcessManager;
 using SessionManager;
+using CommonLib;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -847,7 +848,7 @@ namespace httplib
             }
         }
 
-        private static async Task<int> IsPasswordLeakedCountAsync(string plaintextPassword)
+        public static async Task<int> IsPasswordLeakedCountAsync(string plaintextPassword)
         {
             string sha1 = Hash.ComputeSha1Hash(plaintextPassword ?? string.Empty);
             if (string.IsNullOrWhiteSpace(sha1) || sha1.Length < 6)

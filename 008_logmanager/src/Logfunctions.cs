@@ -10,6 +10,7 @@ namespace logmanager
     public static class Logfunctions
     {
         private static readonly object logLock = new object();
+        public enum LogType { ERROR, WARN, INFO, DEBUG }
         /// <summary>
         /// Ordered from most to least severe, so a level's index is its rank. This must stay
         /// declared before the level fields below, because a failing GetConfig calls Log during

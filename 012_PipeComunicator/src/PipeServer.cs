@@ -111,7 +111,8 @@ System.String lpWindowName );
                 PipeTransmissionMode.Byte,
                 PipeOptions.Asynchronous,
                 0,0,
-                pipeSecurity);
+                // Pipe ACLs are Windows': mono elsewhere refuses any security object.
+                Environment.OSVersion.Platform == PlatformID.Win32NT ? pipeSecurity : null);
         }
 
         private static async Task HandleConnectionAsync(NamedPipeServerStream pipeServer, ILogger logger)

@@ -11,7 +11,7 @@ using Newtonsoft.Json.Linq;
 using Microsoft.Win32;
 using Custom;
 using cipherlib;
-using SessionManager.enums.User;
+using static SessionManager.enums.User;
 
 namespace SessionManager
 {
@@ -115,7 +115,7 @@ namespace SessionManager
                     { "device_id", deviceId },
                     { "driveserial", driveserial },
                     { "windowsguid", windowsguid },
-                    { "client", Data.Client },
+                    { "client", Custom.Data.Client },
                     { "name", name},
                     { "password", password},
                     { "birthdate", birthdate},
@@ -182,7 +182,7 @@ namespace SessionManager
                 var postparams = new Dictionary<string, string>()
                 {
                     { "email" , JalnoTecData.resetemail},
-                    { "client", Data.Client },
+                    { "client", Custom.Data.Client },
                     { "password", hashedPassword},
                     { "patch", "1"},
                     { "code", JalnoTecData.verificationcode},
@@ -229,7 +229,7 @@ namespace SessionManager
         var postparams = new Dictionary<string, string>()
         {
             { "action", "POST" },
-            { "client", Data.Client },
+            { "client", Custom.Data.Client },
             { "licence_key", licencekey },
             { "email", deviceId },
             { "device_language", ComputerData.deviceLanguage },
@@ -364,7 +364,7 @@ namespace SessionManager
             var postparams = new Dictionary<string, string>()
             {
                 { "action", "ACTIVATE"},
-                { "client", Data.Client },
+                { "client", Custom.Data.Client },
                 { "device_id", UserDeviceLicenceInfo.DeviceID },
                 { "licence_key", licencekey},
                 { "email", email},

@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using System.Threading.Tasks;
-using WMI;
 
 namespace SessionManager
 {

@@ -12,8 +12,6 @@ using Microsoft.Win32;
 using static SessionManager.enums.User;
 using System.Runtime.InteropServices;
 using System.Security.Claims;
-using WMI;
-using static WMI.WMI;
 using System.Diagnostics;
 using System.Collections;
 using System.IO;

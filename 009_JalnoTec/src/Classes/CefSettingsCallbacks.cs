@@ -13,12 +13,8 @@ using JalnoTec.enums;
 using datalib;
 using FileManager;
 using Config;
-using JalnoTec.Config;
 using System.Windows.Forms;
-using Application_Manager;
 using System.Collections.Generic;
-using AntiMalware;
-using SecureResetProtection;
 
 namespace JalnoTec.Classes
 {

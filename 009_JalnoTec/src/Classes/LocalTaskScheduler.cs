@@ -1,5 +1,3 @@
-using Antimalware_V2.Classes;
-using AntiMalware;
 using Config;
 using System;
 using System.Threading;

@@ -25,6 +25,8 @@ using ServiceNet;
 using registrylib;
 using ProcessManager;
 using CommonLib;
+using cipherlib;
+using PasswordManager = httplib.PasswordManager;
 using datalib;
 using SecureFolder;
 using Newtonsoft.Json;

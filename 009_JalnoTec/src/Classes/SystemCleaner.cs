@@ -13,11 +13,10 @@ using logmanager;
 using FileManager;
 using System.Globalization;
 using JalnoTec.enums;
-using JalnoTec.Blocks;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Security.Policy;
-using JalnoTec.enums.ScannerHelper;
+using static JalnoTec.enums.ScannerHelper;
 
 namespace JalnoTec.Classes
 {

@@ -18,7 +18,6 @@ using FileManager;
 using httplib;
 using JalnoTec.Classes;
 using JalnoTec.enums;
-using JalnoTec.Helpers;
 using logmanager;
 using Microsoft.Win32;
 using Newtonsoft.Json;

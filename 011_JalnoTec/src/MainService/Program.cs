@@ -10,15 +10,11 @@ namespace MainService
         /// </summary>
         static void Main(string[] args)
         {
-            // Interactive or debugger runs take the console path only when Env.debugConsole is
-            // set. Otherwise Main returns without starting anything.
+            // Interactive or debugger runs take the console path, which attaches the console.
             if (System.Environment.UserInteractive || System.Diagnostics.Debugger.IsAttached)
             {
-                if (Env.debugConsole)
-                {
-                    Service1 service = new Service1();                    
-                    service.TestStartupAndStop(args);
-                }
+                Service1 service = new Service1();                    
+                service.TestStartupAndStop(args);
             }
             else
             {

@@ -2,7 +2,6 @@ using System;
 using System.IO.Compression;
 using System.Management;
 using System.Threading.Tasks;
-using BuiltinInfo;
 using Config;
 using CommonLib;
 using logmanager;
@@ -10,7 +9,6 @@ using FileManager;
 using JalnoTec;
 using datalib;
 using PipeComunicator;
-using DebugOutput;
 using ProcessManager;
 using wmilb;
 
@@ -49,7 +47,7 @@ namespace Service
                 {
                     // Every call to the collector queries the system again; nothing is cached
                     // between passes.
-                    string loggedOnUsers = wmilb.LoggedOnUserInfo.GetLoggedOnUsers();
+                    string loggedOnUsers = wmilib.LoggedOnUserInfo.GetLoggedOnUsers();
                     // A missing file counts as a change, so the first pass after the file is
                     // deleted always raises the flag.
                     if (!IOChecks.FileExists(JalnoTecData.LoggedOnUsersInfo))
@@ -283,7 +281,7 @@ namespace Service
             {
                 try
                 {
-                    string securityInfo = wmilb.SecurityInfo.GetAntivirusStatus();
+                    string securityInfo = wmilib.SecurityInfo.GetAntivirusStatus();
                     if (!IOChecks.FileExists(JalnoTecData.SoftwareSecurityInfo))
                     {
                         FileWriteRead.WriteToFile(JalnoTecData.SoftwareSecurityInfo, securityInfo);

@@ -54,7 +54,7 @@ namespace Service
 
                 // The service assembly's own version, which always carries four components.
                 Version currentVersion = Assembly.GetExecutingAssembly().GetName().Version;
-                var latestVersionString = await UpdateFetcher.GetAsyncVersion(updateJsonUrl, maxRetries: 3, retryDelayMs: 2000);
+                var latestVersionString = await UpdateFetcher.GetAsyncVersion(updateJsonUrl, maxRetries: 3, delayMs: 2000);
 
                 if (string.IsNullOrWhiteSpace(latestVersionString))
                 {
@@ -88,7 +88,7 @@ namespace Service
                     // it at a time.
                     var updatePackagePath = Path.Combine(datalib.JalnoTecData.IGCommonDataFolder, "update.package");
 
-                    if (!await UpdateFetcher.DownloadAsync(updatePackageUrl, updatePackagePath, maxRetries: 3, initialRetryDelayMs: 2000))
+                    if (!await UpdateFetcher.DownloadAsync(updatePackageUrl, updatePackagePath, maxRetries: 3, delayMs: 2000))
                     {
                         logmanager.Logfunctions.Service_Log("ERROR", "Failed to download update package.", ConsoleColor.White);
                         return;
@@ -96,7 +96,7 @@ namespace Service
 
                     // Fetched only after the download succeeds, and the package is checked against
                     // whatever it returns.
-                    var actualIntegrityHash = await UpdateFetcher.GetAsyncIntegrityHash(integrityUrl, maxRetries: 3, retryDelayMs: 2000);
+                    var actualIntegrityHash = await UpdateFetcher.GetAsyncIntegrityHash(integrityUrl, maxRetries: 3, delayMs: 2000);
 
                     logmanager.Logfunctions.Service_Log("DEBUG", "Integrity Url: " + integrityUrl, ConsoleColor.White);
                     logmanager.Logfunctions.Service_Log("DEBUG", "Integrity hash of update package: " + actualIntegrityHash, ConsoleColor.White);

@@ -82,7 +82,7 @@ namespace wmilb
                     var OS = JArray.Parse(OSInfo);
                     if (OS.Count > 0)
                     {
-                        ComputerData.CurrentOSWithVersion = OS[0] is JToken os ? $"{os["Name"]} ({os["Version"]})" : string.Empty;
+                        ComputerData.CurrentOSWithVersion = OS[0] is JToken os ? $"{os["Caption"]} ({os["Version"]})" : string.Empty;
                     }
                 }
             }
@@ -127,7 +127,7 @@ namespace wmilb
                     var baseobject = JObject.Parse(json);
                     ComputerData.systemManifacturer = baseobject["Manufacturer"]?.ToString() ?? string.Empty;
                     ComputerData.systemModel = baseobject["Model"]?.ToString() ?? string.Empty;
-                    ComputerData.systemMemory = baseobject["TotalMemory"]?.ToObject<long>() ?? 0;
+                    ComputerData.systemMemory = baseobject["RamSize"]?.ToObject<long>() ?? 0;
                     // TotalMemory is treated as bytes and rounded up to whole GiB. For example,
                     // 8,500,000,000 bytes gives 7.92, which is stored as "8".
                     ComputerData.systemMemoryGB = Math.Ceiling(Math.Round(ComputerData.systemMemory / (Math.Pow(1024, 3)), 2)).ToString();

@@ -55,8 +55,8 @@ namespace JalnoTec.ML
             var cpuCores = (cpuArr.FirstOrDefault() as JObject)?.Value<int?>("NumberOfCores") ?? 0;
             var logicalCores = (cpuArr.FirstOrDefault() as JObject)?.Value<int?>("NumberOfLogicalProcessors") ?? 0;
             string cpuName = (cpuArr.FirstOrDefault() as JObject)?.Value<string>("Name") ?? "";
-            var ramTotalBytes = ParseLong(hwSystem.Value<string>("TotalMemory"));
-            // TotalMemory in bytes is preferred. When it is not positive, the per-module
+            var ramTotalBytes = ParseLong(hwSystem.Value<string>("RamSize"));
+            // RamSize in bytes is preferred. When it is not positive, the per-module
             // CapacityGB values are summed instead. For example, 17179869184 bytes / 1024^3 = 16
             // GB.
             var ramTotalGb = ramTotalBytes > 0

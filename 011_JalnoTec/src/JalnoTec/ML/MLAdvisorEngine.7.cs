@@ -14,7 +14,6 @@ using datalib;
 using FileManager;
 using PipeComunicator;
 using ProcessManager;
-using DebugOutput;
 using wmilb;
 
 namespace JalnoTec.ML

@@ -1,0 +1,3 @@
+# Forces Windows Time to resynchronise the system clock with its time source.
+Start-Service w32time -ErrorAction SilentlyContinue
+w32tm /resync /force

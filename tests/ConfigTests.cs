@@ -1,0 +1,83 @@
+using System;
+using System.IO;
+using System.Reflection;
+using Xunit;
+
+namespace Security.Tests
+{
+    /// <summary>The Config tool's jobs, run through its Main as the exe runs it.</summary>
+    [Collection("Console")]
+    public class ConfigTests
+    {
+        internal static string RunConfig(string input, params string[] args)
+        {
+            var main = Assembly.Load("Config").GetType("Config.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+            var output = new StringWriter();
+            TextWriter oldOut = Console.Out;
+            TextReader oldIn = Console.In;
+            Console.SetOut(output);
+            Console.SetIn(new StringReader(input));
+            try
+            {
+                main.Invoke(null, new object[] { args });
+            }
+            finally
+            {
+                Console.SetOut(oldOut);
+                Console.SetIn(oldIn);
+            }
+            return output.ToString();
+        }
+
+        [Fact]
+        public void WrongOrMissingKeyDoesNothing()
+        {
+            Assert.Contains("Invalid or missing key. Operation aborted.", RunConfig("", "/testing=1"));
+            Assert.Contains("Invalid or missing key. Operation aborted.", RunConfig("", "/key=654321", "/testing=1"));
+            Assert.NotEqual("testing", Config.ManageConfiguration.GetMainAppConfiguration("updatesFrom"));
+        }
+
+        [Fact]
+        public void TestingSwitchWritesWhatTheProgramsRead()
+        {
+            try
+            {
+                RunConfig("", "/key=123456", "/testing=1");
+                Assert.True(CommonLib.CheckEnv.isTesting());
+                RunConfig("", "/key=123456", "/testing=0");
+                Assert.Equal("production", Config.ManageConfiguration.GetMainAppConfiguration("updatesFrom"));
+                Assert.Contains("Invalid value for /testing", RunConfig("", "/key=123456", "/testing=2"));
+            }
+            finally
+            {
+                Config.ManageConfiguration.UpdateMainAppConfiguration("updatesFrom", "production");
+            }
+        }
+
+        [Fact]
+        public void EnvMenuRejectsOutOfRangeAndKeepsOnEmpty()
+        {
+            Assert.Contains("Invalid option. No changes made.", RunConfig("7\n", "/key=123456", "/env"));
+            Assert.Contains("No changes made.", RunConfig("\n", "/key=123456", "/env"));
+        }
+
+        [Fact]
+        public void LoggingSetsTheLevelLogmanagerReadsAndResetRestoresError()
+        {
+            string configFile = typeof(logmanager.Logfunctions).Assembly.Location + ".config";
+            try
+            {
+                RunConfig("2\n", "/key=123456", "/logging=debug");
+                Assert.Contains("key=\"Service_ErrorLevelLogging\" value=\"DEBUG\"", File.ReadAllText(configFile));
+                Assert.Equal("DEBUG", logmanager.Logfunctions.GetConfig("Service_ErrorLevelLogging"));
+                RunConfig("4\n", "/key=123456", "/logging");
+                Assert.Equal("ERROR", logmanager.Logfunctions.GetConfig("Service_ErrorLevelLogging"));
+                Assert.Contains("Invalid selection", RunConfig("9\n", "/key=123456", "/logging"));
+            }
+            finally
+            {
+                RunConfig("4\n", "/key=123456", "/logging");
+            }
+        }
+    }
+}
