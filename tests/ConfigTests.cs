@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Threading;
+using PipeComunicator;
 using Xunit;
 
 namespace Security.Tests
@@ -78,6 +80,31 @@ namespace Security.Tests
             {
                 RunConfig("4\n", "/key=123456", "/logging");
             }
+        }
+    
+        [Fact]
+        public void PipeMessagesReachTheAppAndServicePipes()
+        {
+            using (var stop = new CancellationTokenSource())
+            {
+                var app = PipeServer.StartServer("JalnoTecPipe", stop.Token, new logmanager.Logger());
+                var service = PipeServer.StartServer("JalnoTecServicePipe", stop.Token, new logmanager.ServiceLogger());
+                Assert.Contains("PIPE Server returned: test_received", RunConfig("", "/key=123456", "/pipe=test"));
+                Assert.Contains("PIPE Server returned: unknown_command", RunConfig("", "/key=123456", "/servicepipe=nothing"));
+                stop.Cancel();
+            }
+        }
+
+        [Fact]
+        public void FixRunsTheChosenHelperScriptWithPowerShell()
+        {
+            string output = RunConfig("1\n", "/key=123456", "/fix");
+            Assert.Contains("reSyncTime.ps1", output);
+            Assert.Contains("repairPerfCounters.ps1", output);
+            Assert.Contains("Running script: ", output);
+            // The Windows tools the scripts call are not on this machine, so PowerShell reports them.
+            Assert.Contains("not recognized", output);
+            Assert.Contains("Invalid choice.", RunConfig("0\n", "/key=123456", "/fix"));
         }
     }
 }

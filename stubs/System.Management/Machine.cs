@@ -99,7 +99,7 @@ namespace System.Management
                         ["InstallDate"] = ManagementDateTimeConverter.ToDmtfDateTime(Directory.GetCreationTime("/etc")),
                         ["Manufacturer"] = release.TryGetValue("NAME", out var vendor) ? vendor : null,
                         ["RegisteredUser"] = Environment.UserName,
-                        ["SystemDrive"] = Path.GetPathRoot(Environment.SystemDirectory ?? "/"),
+                        ["SystemDrive"] = Path.GetPathRoot(Environment.CurrentDirectory),
                         ["ProductType"] = 1u,
                         ["CSName"] = Environment.MachineName,
                         ["Locale"] = CultureInfo.CurrentCulture.LCID.ToString("X4"),

@@ -1,0 +1,22 @@
+using System;
+using System.IO;
+using System.Linq;
+using datalib;
+using Xunit;
+
+namespace Security.Tests
+{
+    public class WmiTests
+    {
+        [Fact]
+        public void ComputerDataReadsMemoryAndOsFromTheNamesTheCollectorsWrite()
+        {
+            wmilb.WMIFunctions.SetComputerData();
+            long memTotalKb = long.Parse(File.ReadAllLines("/proc/meminfo").First(l => l.StartsWith("MemTotal:")).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1]);
+            Assert.Equal(memTotalKb * 1024, ComputerData.systemMemory);
+            Assert.Equal(Math.Ceiling(Math.Round(memTotalKb * 1024 / Math.Pow(1024, 3), 2)).ToString(), ComputerData.systemMemoryGB);
+            string caption = File.ReadAllLines("/etc/os-release").First(l => l.StartsWith("PRETTY_NAME=")).Split('=')[1].Trim('"');
+            Assert.StartsWith(caption + " (", ComputerData.CurrentOSWithVersion);
+        }
+    }
+}
