@@ -400,9 +400,9 @@ namespace ServiceNet
         }
 
         /// <summary>
-        /// Returns 1 only when the file was rewritten. Duplicates, missing removals, Invalid and
-        /// errors all return 0. Changes reach the running filter only when InitializeSettings runs
-        /// again.
+        /// Returns 1 when the file was rewritten and -1 for a domain or keyword already listed.
+        /// Missing removals, Invalid and errors return 0. Changes reach the running filter only
+        /// when InitializeSettings runs again.
         /// </summary>
         public static int UpdateSettingsFile(Setting settingsType, string value)
         {
@@ -478,6 +478,7 @@ namespace ServiceNet
                     File.WriteAllText(settingsFilePath, Newtonsoft.Json.JsonConvert.SerializeObject(settings, Newtonsoft.Json.Formatting.Indented));
                     return 1;
                 }
+                return settingsUpdated;
             }
             catch (Exception ex)
             {
