@@ -7,7 +7,7 @@ namespace CommonLib
     {
         /// <summary>
         /// Sets the active web UI and API addresses from IG_ACTIVEWEBAPI (set by Config /env):
-        /// "dev" and "local" choose those servers and return 1, the debug console's cue; anything
+        /// "dev" and "local" (whose addresses the settings may give) choose those servers and return 1, the debug console's cue; anything
         /// else keeps the production addresses and returns 0.
         /// </summary>
         public static int checkEnvironMent()
@@ -19,8 +19,8 @@ namespace CommonLib
                     Env.ActiveAPIUrl = Env.MainDevAPIUrl;
                     return 1;
                 case "local":
-                    Env.ActiveWebUIUrl = Env.LocalWebUIUrl;
-                    Env.ActiveAPIUrl = Env.LocalApiUrl;
+                    Env.ActiveWebUIUrl = Config.GetEnvironment.ServerUrl("localWebUIUrl", Env.LocalWebUIUrl);
+                    Env.ActiveAPIUrl = Config.GetEnvironment.ServerUrl("localApiUrl", Env.LocalApiUrl);
                     return 1;
                 default:
                     Env.ActiveWebUIUrl = Env.ProdWebUIUrl;

@@ -75,5 +75,15 @@ namespace Config
         /// </summary>
         /// <returns>The client value as a string.</returns>
         public static string ConfiguredClient() => ManageConfiguration.GetMainAppConfiguration("client");
+
+        /// <summary>
+        /// The address a setting gives for a server, e.g. a local stand-in, or the built-in one
+        /// when the setting is missing or empty.
+        /// </summary>
+        public static string ServerUrl(string key, string builtIn)
+        {
+            var url = ManageConfiguration.GetMainAppConfiguration(key);
+            return string.IsNullOrEmpty(url) ? builtIn : url;
+        }
     }
 }

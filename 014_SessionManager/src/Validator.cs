@@ -202,7 +202,8 @@ namespace SessionManager
                 Logfunctions.Log("ERROR", "Error in VerifySecureToken: " + ex.Message);
             }
 
-            return JsonConvert.SerializeObject(new { Status, Message, Data, Code, Timestamp });
+            // The readers look these names up in a case-sensitive JObject.
+            return JsonConvert.SerializeObject(new { status = Status, message = Message, data = Data, code = Code, timestamp = Timestamp });
         }
 
 

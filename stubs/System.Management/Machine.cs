@@ -35,7 +35,8 @@ namespace System.Management
             return long.TryParse((KeyValues("/proc/meminfo", ':').TryGetValue(key, out var v) ? v : "0").Split(' ')[0], out long kb) ? kb : 0;
         }
 
-        private static string Dmi(string name) => Read("/sys/class/dmi/id/" + name);
+        /// <summary>"" where the machine does not tell, as WMI gives an empty text.</summary>
+        private static string Dmi(string name) => Read("/sys/class/dmi/id/" + name) ?? "";
 
         private static DateTime BootTime => DateTime.Now - TimeSpan.FromSeconds(double.Parse(Read("/proc/uptime").Split(' ')[0], CultureInfo.InvariantCulture));
 
@@ -190,7 +191,7 @@ namespace System.Management
                 case "win32_systemenclosure":
                     return new[] { new Row { ["ChassisTypes"] = new[] { ushort.TryParse(Dmi("chassis_type"), out ushort chassis) ? chassis : (ushort)2 } } };
                 case "win32_bios":
-                    return Dmi("bios_vendor") == null ? new Row[0] : new[] { new Row
+                    return Dmi("bios_vendor") == "" ? new Row[0] : new[] { new Row
                     {
                         ["Manufacturer"] = Dmi("bios_vendor"), ["Name"] = Dmi("bios_version"), ["BIOSVersion"] = new[] { Dmi("bios_version") },
                         ["SMBIOSBIOSVersion"] = Dmi("bios_version"), ["Version"] = Dmi("bios_version"), ["SerialNumber"] = Dmi("product_serial"),

@@ -323,7 +323,7 @@ namespace JalnoTec.Classes
             return await Task.Run(() =>
             {
                 return Regfunctions.IsValueExisting(Microsoft.Win32.RegistryHive.CurrentUser, @"SOFTWARE\ValneLin JalnoTec", "Register")
-                    && string.IsNullOrEmpty(Regfunctions.GetRegistryValue(Microsoft.Win32.RegistryHive.CurrentUser, @"SOFTWARE\ValneLin JalnoTec", "Register"));
+                    && Regfunctions.GetRegistryValue(Microsoft.Win32.RegistryHive.CurrentUser, @"SOFTWARE\ValneLin JalnoTec", "Register") == "1";
             });
         }
 
@@ -1730,7 +1730,7 @@ namespace JalnoTec.Classes
         {
             string errorCode = datalib.InitializedForms.fallbackError;
             dynamic settingsObj = JsonConvert.DeserializeObject<dynamic>(await Settings.readSettings());
-            return (string)settingsObj.language + "::" + errorCode;
+            return (string)settingsObj.LanguageCode + "::" + errorCode;
         }
 
         public async Task reloadIG()

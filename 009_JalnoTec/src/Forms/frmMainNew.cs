@@ -334,7 +334,7 @@ namespace JalnoTec.Forms
                     SessionManager.enums.User.UserDeviceLicenceInfo.LicenceKey = "00000000-0000-0000-0000-000000000000";
                     SessionManager.enums.User.UserDeviceLicenceInfo.LicenceStatus = "enabled";
                     SessionManager.enums.User.UserDeviceLicenceInfo.ExpiryDate = "2100-01-01";
-                    SessionManager.enums.User.UserDeviceLicenceInfo.Access = "Free";
+                    SessionManager.enums.User.UserDeviceLicenceInfo.Access = "FREE";
                 }
                 else
                 {

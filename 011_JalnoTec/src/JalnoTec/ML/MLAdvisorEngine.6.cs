@@ -395,7 +395,7 @@ namespace JalnoTec.ML
             await _contactGate.WaitAsync(ct).ConfigureAwait(false);
             try
             {
-                using (var req = new HttpRequestMessage(HttpMethod.Get, "https://api.pwnedpasswords.com/range/" + prefix))
+                using (var req = new HttpRequestMessage(HttpMethod.Get, Config.GetEnvironment.ServerUrl("leakRangeUrl", "https://api.pwnedpasswords.com/range/") + prefix))
                 {
                     // With padding, the service adds decoy suffixes whose count is 0. A match on
                     // one of them therefore yields 0, the same as no match.
