@@ -332,7 +332,7 @@ namespace CefSharp.WinForms
                 if (result is Task task)
                 {
                     await task;
-                    result = task.GetType().IsGenericType ? task.GetType().GetProperty("Result").GetValue(task) : null;
+                    result = method.ReturnType.IsGenericType ? task.GetType().GetProperty("Result").GetValue(task) : null;
                 }
                 reply = new { method = name, result };
             }
