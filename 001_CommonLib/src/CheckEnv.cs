@@ -19,8 +19,8 @@ namespace CommonLib
                     Env.ActiveAPIUrl = Env.MainDevAPIUrl;
                     return 1;
                 case "local":
-                    Env.ActiveWebUIUrl = Config.GetEnvironment.ServerUrl("localWebUIUrl", Env.LocalWebUIUrl);
-                    Env.ActiveAPIUrl = Config.GetEnvironment.ServerUrl("localApiUrl", Env.LocalApiUrl);
+                    Env.ActiveWebUIUrl = Config.GetEnvironment.GetSetting("localWebUIUrl", Env.LocalWebUIUrl);
+                    Env.ActiveAPIUrl = Config.GetEnvironment.GetSetting("localApiUrl", Env.LocalApiUrl);
                     return 1;
                 default:
                     Env.ActiveWebUIUrl = Env.ProdWebUIUrl;

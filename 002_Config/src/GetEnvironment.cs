@@ -77,10 +77,10 @@ namespace Config
         public static string ConfiguredClient() => ManageConfiguration.GetMainAppConfiguration("client");
 
         /// <summary>
-        /// The address a setting gives for a server, e.g. a local stand-in, or the built-in one
-        /// when the setting is missing or empty.
+        /// The value a setting gives, e.g. the address of a server on this machine, or the
+        /// built-in one when the setting is missing or empty.
         /// </summary>
-        public static string ServerUrl(string key, string builtIn)
+        public static string GetSetting(string key, string builtIn)
         {
             var url = ManageConfiguration.GetMainAppConfiguration(key);
             return string.IsNullOrEmpty(url) ? builtIn : url;

@@ -859,7 +859,7 @@ namespace httplib
             string prefix = sha1.Substring(0, 5).ToUpperInvariant();
             string suffix = sha1.Substring(5).ToUpperInvariant();
 
-            using (var req = new HttpRequestMessage(HttpMethod.Get, Config.GetEnvironment.ServerUrl("leakRangeUrl", "https://api.pwnedpasswords.com/range/") + prefix))
+            using (var req = new HttpRequestMessage(HttpMethod.Get, Config.GetEnvironment.GetSetting("leakRangeUrl", "https://api.pwnedpasswords.com/range/") + prefix))
             {
                 req.Headers.TryAddWithoutValidation("Add-Padding", "true");
                 using (var res = await LeakCheckHttpClient.SendAsync(req).ConfigureAwait(false))

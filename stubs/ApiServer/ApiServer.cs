@@ -5,7 +5,8 @@
 // status, message, code, data and timestamp. The api key and JWT secret come from stubs.conf, as
 // the newmemory.dll stand-in reads them. As the licence server it refuses every licence key and
 // gives every device FREE access.
-// Usage: ApiServer.exe [port] [store.json]   (default 4444 and api-store.json beside it)
+// Usage: ApiServer.exe [port] [store.json]   (default 4444 and api-store.json beside it);
+// ApiServer.exe updates ... runs the update stand-in (UpdateServer.cs).
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -59,6 +60,12 @@ namespace ApiServer
         public static void Main(string[] args)
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
+            if (args.Length > 0 && args[0] == "updates")
+            {
+                new UpdateServer(args.Length > 1 ? int.Parse(args[1]) : 4445, args.Length > 2 ? args[2] : Environment.CurrentDirectory).Start();
+                Console.WriteLine("Update stand-in listening; Ctrl+C stops it.");
+                System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
+            }
             var server = new Server(args.Length > 0 ? int.Parse(args[0]) : 4444, args.Length > 1 ? args[1] : Path.Combine(dir, "api-store.json"), Path.Combine(dir, "stubs.conf"));
             server.Start();
             Console.WriteLine("API stand-in listening; Ctrl+C stops it.");

@@ -28,7 +28,7 @@ namespace JalnoTec.Classes
         /// lookup that finds nothing.
         /// </summary>
         public static string SessionID { get; set; } = "";
-        private static readonly string SESSION_URL = Config.GetEnvironment.ServerUrl("sessionUrl", "https://help.remote-desk.example/Services/PageService.ashx/GetLiveData?");
+        private static readonly string SESSION_URL = Config.GetEnvironment.GetSetting("sessionUrl", "https://help.remote-desk.example/Services/PageService.ashx/GetLiveData?");
         private const string RELAY_SERVER = "relay.remote-desk.example";
         private const string PORT = "443";
         private const string HASH = "RELAY_PUBLIC_KEY_PLACEHOLDER";

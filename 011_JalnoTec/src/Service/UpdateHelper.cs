@@ -47,7 +47,7 @@ namespace Service
                 string customerPath = Custom.Data.prv_client_dl_path;
                 // A non-empty download path replaces the client name as the folder segment.
                 string env = string.IsNullOrEmpty(customerPath) ? customer : customerPath;
-                string baseUrl = Config.GetEnvironment.ServerUrl("updateServerUrl", "https://updates.example/jalnotec/") + $"{env}/" + testEnv;
+                string baseUrl = Config.GetEnvironment.GetSetting("updateServerUrl", "https://updates.example/jalnotec/") + $"{env}/" + testEnv;
                 string updateJsonUrl = baseUrl + "update_version.json";
                 string updatePackageUrl = baseUrl + "update.package";
                 string integrityUrl = baseUrl + "integrity.dat";

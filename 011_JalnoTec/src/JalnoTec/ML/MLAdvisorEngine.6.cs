@@ -395,7 +395,7 @@ namespace JalnoTec.ML
             await _contactGate.WaitAsync(ct).ConfigureAwait(false);
             try
             {
-                using (var req = new HttpRequestMessage(HttpMethod.Get, Config.GetEnvironment.ServerUrl("leakRangeUrl", "https://api.pwnedpasswords.com/range/") + prefix))
+                using (var req = new HttpRequestMessage(HttpMethod.Get, Config.GetEnvironment.GetSetting("leakRangeUrl", "https://api.pwnedpasswords.com/range/") + prefix))
                 {
                     // With padding, the service adds decoy suffixes whose count is 0. A match on
                     // one of them therefore yields 0, the same as no match.
@@ -603,7 +603,7 @@ namespace JalnoTec.ML
 
         private async Task<SpeedTestSample> BuildNetworkSampleFromPingAsync(CancellationToken ct)
         {
-            var targets = new[] { "1.1.1.1", "8.8.8.8" };
+            var targets = Config.GetEnvironment.GetSetting("pingTargets", "1.1.1.1,8.8.8.8").Split(',');
             var rtts = new List<long>();
             var perTarget = new Dictionary<string, List<long>>(StringComparer.OrdinalIgnoreCase);
             var sent = 0;
