@@ -3,7 +3,8 @@
 // the page's part and no more: after a load it asks for the "MainCallback" object as the page
 // would (ResolveObject), and when CEF_STUB_PORT is set it listens on 127.0.0.1:port for lines
 // "method [json array of arguments]", calls that method of the bound object, awaits a Task
-// result and answers {"method":..,"result":..}. Every reply and every script the app runs is also
+// result and answers {"method":..,"result":..}; "page [script, result]" sets what the page's own
+// script answers to that call. Every reply and every script the app runs is also
 // written to the file CEF_STUB_OUTPUT when set (else to the console). Scripts are not evaluated:
 // EvaluateScriptAsync answers as a page without those functions would.
 using System;
@@ -248,10 +249,23 @@ namespace CefSharp.WinForms
             ExecuteScriptAsync(methodName + "(" + string.Join(", ", args.Select(a => JsonConvert.SerializeObject(a))) + ")");
         }
 
+        private readonly Dictionary<string, object> _pageResults = new Dictionary<string, object>();
+
+        /// <summary>
+        /// What the page's script answers to a call, as the page would (the driver's line
+        /// "page [script, result]"); other scripts fail as on a page without them.
+        /// </summary>
+        public void SetPageResult(string script, object result)
+        {
+            _pageResults[script] = result;
+        }
+
         public Task<JavascriptResponse> EvaluateScriptAsync(string script, TimeSpan? timeout = null)
         {
             Write(new { script });
-            return Task.FromResult(new JavascriptResponse { Success = false, Message = "Uncaught ReferenceError: the stand-in has no page script" });
+            return Task.FromResult(_pageResults.TryGetValue(script, out object result)
+                ? new JavascriptResponse { Success = true, Result = result }
+                : new JavascriptResponse { Success = false, Message = "Uncaught ReferenceError: the stand-in has no page script" });
         }
 
         public Task<JavascriptResponse> EvaluateScriptAsync(string methodName, params object[] args)
@@ -323,6 +337,11 @@ namespace CefSharp.WinForms
             try
             {
                 var args = space < 0 ? new JArray() : JArray.Parse(line.Substring(space + 1));
+                if (name == "page")
+                {
+                    SetPageResult((string)args[0], args[1].ToObject<object>());
+                    return JsonConvert.SerializeObject(new { page = (string)args[0] });
+                }
                 object target = _repository.Objects["MainCallback"];
                 var method = target.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
                     .FirstOrDefault(m => m.Name.Equals(name, StringComparison.OrdinalIgnoreCase) && m.GetParameters().Length >= args.Count)
