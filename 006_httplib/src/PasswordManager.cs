@@ -164,6 +164,7 @@ namespace httplib
 
             Item savePasswordItem = new Item
             {
+                ID = Guid.NewGuid(),
                 Title = name,
                 Url = website,
                 Username = user,

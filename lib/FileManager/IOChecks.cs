@@ -9,9 +9,13 @@ namespace FileManager
 {
     public static class IOChecks
     {
+        /// <summary>
+        /// Off Windows a Windows path's backslashes are tried as separators too, as mono's file
+        /// streams read them (MONO_IOMAP) while its File.Exists does not.
+        /// </summary>
         public static bool FileExists(string path)
         {
-            return File.Exists(path);
+            return File.Exists(path) || (Path.DirectorySeparatorChar == '/' && path != null && File.Exists(path.Replace('\\', '/')));
         }
 
         /// <summary>

@@ -6,7 +6,7 @@
 // the newmemory.dll stand-in reads them. As the licence server it refuses every licence key and
 // gives every device FREE access.
 // Usage: ApiServer.exe [port] [store.json]   (default 4444 and api-store.json beside it);
-// ApiServer.exe updates ... runs the update stand-in (UpdateServer.cs).
+// ApiServer.exe updates ... and leaks ... run the update and leaked-password stand-ins.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -64,6 +64,12 @@ namespace ApiServer
             {
                 new UpdateServer(args.Length > 1 ? int.Parse(args[1]) : 4445, args.Length > 2 ? args[2] : Environment.CurrentDirectory).Start();
                 Console.WriteLine("Update stand-in listening; Ctrl+C stops it.");
+                System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
+            }
+            if (args.Length > 0 && args[0] == "leaks")
+            {
+                new RangeServer(args.Length > 1 ? int.Parse(args[1]) : 4446, args.Length > 2 ? args[2] : Path.Combine(dir, "leaked.txt")).Start();
+                Console.WriteLine("Leaked-password range stand-in listening; Ctrl+C stops it.");
                 System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
             }
             var server = new Server(args.Length > 0 ? int.Parse(args[0]) : 4444, args.Length > 1 ? args[1] : Path.Combine(dir, "api-store.json"), Path.Combine(dir, "stubs.conf"));
