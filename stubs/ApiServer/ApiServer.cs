@@ -6,7 +6,8 @@
 // the newmemory.dll stand-in reads them. As the licence server it refuses every licence key and
 // gives every device FREE access.
 // Usage: ApiServer.exe [port] [store.json]   (default 4444 and api-store.json beside it);
-// ApiServer.exe updates ... and leaks ... run the update and leaked-password stand-ins.
+// ApiServer.exe updates|leaks|sessions ... run the update, leaked-password and remote-support
+// session stand-ins.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -64,6 +65,12 @@ namespace ApiServer
             {
                 new UpdateServer(args.Length > 1 ? int.Parse(args[1]) : 4445, args.Length > 2 ? args[2] : Environment.CurrentDirectory).Start();
                 Console.WriteLine("Update stand-in listening; Ctrl+C stops it.");
+                System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
+            }
+            if (args.Length > 0 && args[0] == "sessions")
+            {
+                new SessionServer(args.Length > 1 ? int.Parse(args[1]) : 4447, args.Length > 2 ? args[2] : Path.Combine(dir, "sessions.json")).Start();
+                Console.WriteLine("Remote-support session stand-in listening; Ctrl+C stops it.");
                 System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
             }
             if (args.Length > 0 && args[0] == "leaks")

@@ -1,0 +1,50 @@
+// Stand-in for the remote-support relay's session lookup (GetLiveData), whose relay commands
+// other machines: answers the client's [{"GuestSessionInfo":{"sessionCodes":[..],"sessionIDs":[..]}},0]
+// with the sessions of a JSON file it is given (a list of {SessionID, Code, ActiveConnections:
+// [{ProcessType, ParticipantName}]}) that match a code or an ID.
+// Usage: ApiServer.exe sessions [port] [file]   (default 4447 and sessions.json beside it)
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace ApiServer
+{
+    public class SessionServer
+    {
+        private readonly HttpListener _listener = new HttpListener();
+        private readonly string _file;
+
+        public SessionServer(int port, string file)
+        {
+            _file = file;
+            _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        }
+
+        public void Start()
+        {
+            _listener.Start();
+            Task.Run(async () =>
+            {
+                while (_listener.IsListening)
+                {
+                    var context = await _listener.GetContextAsync();
+                    JToken filter;
+                    using (var reader = new StreamReader(context.Request.InputStream))
+                        filter = JArray.Parse(reader.ReadToEnd())[0]["GuestSessionInfo"];
+                    var codes = filter["sessionCodes"].Select(c => (string)c).ToList();
+                    var ids = filter["sessionIDs"].Select(c => (string)c).ToList();
+                    var sessions = JArray.Parse(File.ReadAllText(_file)).Where(s => codes.Contains((string)s["Code"]) || ids.Contains((string)s["SessionID"]));
+                    byte[] bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { ResponseInfoMap = new { GuestSessionInfo = new { Sessions = sessions } } }));
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                }
+            });
+        }
+
+        public void Stop() => _listener.Stop();
+    }
+}
