@@ -5,6 +5,7 @@ using System.Linq;
 using System.ServiceProcess;
 using System.Threading.Tasks;
 using logmanager;
+using JalnoTec.Uninstaller;
 using Microsoft.Win32;
 
 namespace ProcessManager
@@ -44,25 +45,22 @@ namespace ProcessManager
             return -1;
         }
 
+        /// <summary>
+        /// Starts, stops or restarts the service through the uninstaller's ServiceManager.
+        /// </summary>
         public static async Task<bool> ManageService(string serviceName, ServiceAction action, ILogger logger)
         {
             try
             {
-                using (var service = new ServiceController(serviceName))
+                await Task.Run(() =>
                 {
-                    if (action != ServiceAction.Start && service.Status != ServiceControllerStatus.Stopped)
-                    {
-                        service.Stop();
-                        await Task.Run(() => service.WaitForStatus(ServiceControllerStatus.Stopped, Timeout));
-                    }
-                    if (action != ServiceAction.Stop && service.Status != ServiceControllerStatus.Running)
-                    {
-                        service.Start();
-                        await Task.Run(() => service.WaitForStatus(ServiceControllerStatus.Running, Timeout));
-                    }
-                    logger.Log("INFO", $"Service {serviceName}: {action} done");
-                    return true;
-                }
+                    if (action != ServiceAction.Start)
+                        ServiceManager.EnsureStopped(serviceName, Timeout);
+                    if (action != ServiceAction.Stop)
+                        ServiceManager.EnsureStarted(serviceName, Timeout);
+                });
+                logger.Log("INFO", $"Service {serviceName}: {action} done");
+                return true;
             }
             catch (Exception ex)
             {
@@ -79,14 +77,9 @@ namespace ProcessManager
         {
             try
             {
-                var services = ServiceController.GetServices().Where(s => s.ServiceName.StartsWith(partialServiceName, StringComparison.OrdinalIgnoreCase)).ToList();
-                bool success = services.Count > 0;
-                foreach (var service in services)
-                {
-                    success &= await ManageService(service.ServiceName, ServiceAction.Stop, logger);
-                    success &= ProcessUtil.ExecuteProcess("sc", $"delete \"{service.ServiceName}\"", true, false, false) == 0;
-                }
-                return success;
+                var names = ServiceController.GetServices().Select(s => s.ServiceName).Where(n => n.StartsWith(partialServiceName, StringComparison.OrdinalIgnoreCase)).ToList();
+                await Task.Run(() => names.ForEach(name => ServiceManager.DeleteService(name, Timeout)));
+                return names.Count > 0;
             }
             catch (Exception ex)
             {
