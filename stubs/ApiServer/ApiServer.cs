@@ -44,8 +44,9 @@ namespace ApiServer
     {
         public const int AiLimit = 20;
         private readonly string _storePath, _apiKey, _secret;
-        private readonly HttpListener _listener = new HttpListener();
+        private readonly int _port;
         private readonly object _lock = new object();
+        private HttpListener _listener;
         public Store Data;
 
         public Server(int port, string storePath, string confPath)
@@ -55,7 +56,7 @@ namespace ApiServer
             _apiKey = conf["api_key"];
             _secret = conf["jwt_secret"];
             Data = File.Exists(storePath) ? JsonConvert.DeserializeObject<Store>(File.ReadAllText(storePath)) : new Store();
-            _listener.Prefixes.Add($"http://127.0.0.1:{port}/app/");
+            _port = port;
         }
 
         public static void Main(string[] args)
@@ -87,33 +88,24 @@ namespace ApiServer
 
         public void Start()
         {
-            _listener.Start();
-            System.Threading.Tasks.Task.Run(async () =>
+            _listener = Listener.Serve($"http://127.0.0.1:{_port}/app/", request =>
             {
-                while (_listener.IsListening)
+                string body, reply;
+                using (var reader = new StreamReader(request.InputStream))
+                    body = reader.ReadToEnd();
+                lock (_lock)
                 {
-                    var context = await _listener.GetContextAsync();
-                    string body;
-                    using (var reader = new StreamReader(context.Request.InputStream))
-                        body = reader.ReadToEnd();
-                    string reply;
-                    lock (_lock)
+                    try
                     {
-                        try
-                        {
-                            reply = Handle(context.Request.Url.AbsolutePath.Split('/').Last(), HttpUtility.ParseQueryString(body));
-                            File.WriteAllText(_storePath, JsonConvert.SerializeObject(Data, Formatting.Indented));
-                        }
-                        catch (Exception ex)
-                        {
-                            reply = Plain("error", ex.Message, 500);
-                        }
+                        reply = Handle(request.Url.AbsolutePath.Split('/').Last(), HttpUtility.ParseQueryString(body));
+                        File.WriteAllText(_storePath, JsonConvert.SerializeObject(Data, Formatting.Indented));
                     }
-                    byte[] bytes = Encoding.UTF8.GetBytes(reply);
-                    context.Response.ContentType = "application/json";
-                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                    context.Response.Close();
+                    catch (Exception ex)
+                    {
+                        reply = Plain("error", ex.Message, 500);
+                    }
                 }
+                return Encoding.UTF8.GetBytes(reply);
             });
         }
 

@@ -8,39 +8,30 @@ using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading.Tasks;
 
 namespace ApiServer
 {
     public class RangeServer
     {
-        private readonly HttpListener _listener = new HttpListener();
+        private readonly int _port;
         private readonly string _file;
+        private HttpListener _listener;
 
         public RangeServer(int port, string file)
         {
+            _port = port;
             _file = file;
-            _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         }
 
         public void Start()
         {
-            _listener.Start();
-            Task.Run(async () =>
+            _listener = Listener.Serve($"http://127.0.0.1:{_port}/", request =>
             {
-                while (_listener.IsListening)
-                {
-                    var context = await _listener.GetContextAsync();
-                    string prefix = context.Request.Url.AbsolutePath.Split('/').Last().ToUpperInvariant();
-                    string body;
-                    using (var sha = SHA1.Create())
-                        body = string.Join("\r\n", File.ReadAllLines(_file).Where(l => l.Length > 0)
-                            .Select(p => BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(p))).Replace("-", ""))
-                            .Where(h => h.StartsWith(prefix)).GroupBy(h => h).Select(g => g.Key.Substring(5) + ":" + g.Count()));
-                    byte[] bytes = Encoding.UTF8.GetBytes(body);
-                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                    context.Response.Close();
-                }
+                string prefix = request.Url.AbsolutePath.Split('/').Last().ToUpperInvariant();
+                using (var sha = SHA1.Create())
+                    return Encoding.UTF8.GetBytes(string.Join("\r\n", File.ReadAllLines(_file).Where(l => l.Length > 0)
+                        .Select(p => BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(p))).Replace("-", ""))
+                        .Where(h => h.StartsWith(prefix)).GroupBy(h => h).Select(g => g.Key.Substring(5) + ":" + g.Count())));
             });
         }
 

@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -15,33 +14,27 @@ namespace ApiServer
 {
     public class SessionServer
     {
-        private readonly HttpListener _listener = new HttpListener();
+        private readonly int _port;
         private readonly string _file;
+        private HttpListener _listener;
 
         public SessionServer(int port, string file)
         {
+            _port = port;
             _file = file;
-            _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         }
 
         public void Start()
         {
-            _listener.Start();
-            Task.Run(async () =>
+            _listener = Listener.Serve($"http://127.0.0.1:{_port}/", request =>
             {
-                while (_listener.IsListening)
-                {
-                    var context = await _listener.GetContextAsync();
-                    JToken filter;
-                    using (var reader = new StreamReader(context.Request.InputStream))
-                        filter = JArray.Parse(reader.ReadToEnd())[0]["GuestSessionInfo"];
-                    var codes = filter["sessionCodes"].Select(c => (string)c).ToList();
-                    var ids = filter["sessionIDs"].Select(c => (string)c).ToList();
-                    var sessions = JArray.Parse(File.ReadAllText(_file)).Where(s => codes.Contains((string)s["Code"]) || ids.Contains((string)s["SessionID"]));
-                    byte[] bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { ResponseInfoMap = new { GuestSessionInfo = new { Sessions = sessions } } }));
-                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                    context.Response.Close();
-                }
+                JToken filter;
+                using (var reader = new StreamReader(request.InputStream))
+                    filter = JArray.Parse(reader.ReadToEnd())[0]["GuestSessionInfo"];
+                var codes = filter["sessionCodes"].Select(c => (string)c).ToList();
+                var ids = filter["sessionIDs"].Select(c => (string)c).ToList();
+                var sessions = JArray.Parse(File.ReadAllText(_file)).Where(s => codes.Contains((string)s["Code"]) || ids.Contains((string)s["SessionID"]));
+                return Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { ResponseInfoMap = new { GuestSessionInfo = new { Sessions = sessions } } }));
             });
         }
 

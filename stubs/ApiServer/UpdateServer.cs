@@ -2,44 +2,29 @@
 // integrity.dat (the package's SHA-1) from a folder it is given, whatever the path before the file
 // name (the updater asks for {server}/{client}/[testing/]{file}).
 // Usage: ApiServer.exe updates [port] [folder]   (default 4445 and the current folder)
-using System;
 using System.IO;
 using System.Net;
-using System.Threading.Tasks;
 
 namespace ApiServer
 {
     public class UpdateServer
     {
-        private readonly HttpListener _listener = new HttpListener();
+        private readonly int _port;
         private readonly string _folder;
+        private HttpListener _listener;
 
         public UpdateServer(int port, string folder)
         {
+            _port = port;
             _folder = folder;
-            _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         }
 
         public void Start()
         {
-            _listener.Start();
-            Task.Run(async () =>
+            _listener = Listener.Serve($"http://127.0.0.1:{_port}/", request =>
             {
-                while (_listener.IsListening)
-                {
-                    var context = await _listener.GetContextAsync();
-                    string file = Path.Combine(_folder, Path.GetFileName(context.Request.Url.AbsolutePath));
-                    if (File.Exists(file))
-                    {
-                        byte[] bytes = File.ReadAllBytes(file);
-                        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                    }
-                    else
-                    {
-                        context.Response.StatusCode = 404;
-                    }
-                    context.Response.Close();
-                }
+                string file = Path.Combine(_folder, Path.GetFileName(request.Url.AbsolutePath));
+                return File.Exists(file) ? File.ReadAllBytes(file) : null;
             });
         }
 
