@@ -59,8 +59,7 @@ namespace Security.Tests
             using (var zip = ZipFile.Open(package, ZipArchiveMode.Create))
                 using (var writer = new StreamWriter(zip.CreateEntry("new-file.txt").Open()))
                     writer.Write("from the update");
-            var server = new ApiServer.UpdateServer(4482, served);
-            server.Start();
+            var server = ApiServer.UpdateServer.Start(4482, served);
             Config.ManageConfiguration.UpdateMainAppConfiguration("updateServerUrl", "http://127.0.0.1:4482/");
             string staging = Path.Combine(datalib.JalnoTecData.IGCommonDataFolder, "99.1.0.0");
             try

@@ -18,8 +18,7 @@ namespace Security.Tests
         {
             string sessions = Path.GetTempFileName();
             File.WriteAllText(sessions, "[{\"SessionID\":\"s-1\",\"Code\":\"123456\",\"ActiveConnections\":[{\"ProcessType\":1,\"ParticipantName\":\"Tech1\"}]}]");
-            var relay = new ApiServer.SessionServer(4484, sessions);
-            relay.Start();
+            var relay = ApiServer.SessionServer.Start(4484, sessions);
             Config.ManageConfiguration.UpdateMainAppConfiguration("sessionUrl", "http://127.0.0.1:4484/GetLiveData");
             try
             {

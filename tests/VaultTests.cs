@@ -81,8 +81,7 @@ namespace Security.Tests
         {
             string leaked = Path.Combine(root, "leaked.txt");
             File.WriteAllText(leaked, "password123\npassword123\nletmein\n");
-            var leaks = new ApiServer.RangeServer(4483, leaked);
-            leaks.Start();
+            var leaks = ApiServer.RangeServer.Start(4483, leaked);
             Config.ManageConfiguration.UpdateMainAppConfiguration("leakRangeUrl", "http://127.0.0.1:4483/range/");
             try
             {

@@ -64,19 +64,19 @@ namespace ApiServer
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             if (args.Length > 0 && args[0] == "updates")
             {
-                new UpdateServer(args.Length > 1 ? int.Parse(args[1]) : 4445, args.Length > 2 ? args[2] : Environment.CurrentDirectory).Start();
+                UpdateServer.Start(args.Length > 1 ? int.Parse(args[1]) : 4445, args.Length > 2 ? args[2] : Environment.CurrentDirectory);
                 Console.WriteLine("Update stand-in listening; Ctrl+C stops it.");
                 System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
             }
             if (args.Length > 0 && args[0] == "sessions")
             {
-                new SessionServer(args.Length > 1 ? int.Parse(args[1]) : 4447, args.Length > 2 ? args[2] : Path.Combine(dir, "sessions.json")).Start();
+                SessionServer.Start(args.Length > 1 ? int.Parse(args[1]) : 4447, args.Length > 2 ? args[2] : Path.Combine(dir, "sessions.json"));
                 Console.WriteLine("Remote-support session stand-in listening; Ctrl+C stops it.");
                 System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
             }
             if (args.Length > 0 && args[0] == "leaks")
             {
-                new RangeServer(args.Length > 1 ? int.Parse(args[1]) : 4446, args.Length > 2 ? args[2] : Path.Combine(dir, "leaked.txt")).Start();
+                RangeServer.Start(args.Length > 1 ? int.Parse(args[1]) : 4446, args.Length > 2 ? args[2] : Path.Combine(dir, "leaked.txt"));
                 Console.WriteLine("Leaked-password range stand-in listening; Ctrl+C stops it.");
                 System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
             }

@@ -11,30 +11,18 @@ using System.Text;
 
 namespace ApiServer
 {
-    public class RangeServer
+    public static class RangeServer
     {
-        private readonly int _port;
-        private readonly string _file;
-        private HttpListener _listener;
-
-        public RangeServer(int port, string file)
+        public static HttpListener Start(int port, string file)
         {
-            _port = port;
-            _file = file;
-        }
-
-        public void Start()
-        {
-            _listener = Listener.Serve($"http://127.0.0.1:{_port}/", request =>
+            return Listener.Serve($"http://127.0.0.1:{port}/", request =>
             {
                 string prefix = request.Url.AbsolutePath.Split('/').Last().ToUpperInvariant();
                 using (var sha = SHA1.Create())
-                    return Encoding.UTF8.GetBytes(string.Join("\r\n", File.ReadAllLines(_file).Where(l => l.Length > 0)
+                    return Encoding.UTF8.GetBytes(string.Join("\r\n", File.ReadAllLines(file).Where(l => l.Length > 0)
                         .Select(p => BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(p))).Replace("-", ""))
                         .Where(h => h.StartsWith(prefix)).GroupBy(h => h).Select(g => g.Key.Substring(5) + ":" + g.Count())));
             });
         }
-
-        public void Stop() => _listener.Stop();
     }
 }

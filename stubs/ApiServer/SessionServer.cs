@@ -12,32 +12,20 @@ using Newtonsoft.Json.Linq;
 
 namespace ApiServer
 {
-    public class SessionServer
+    public static class SessionServer
     {
-        private readonly int _port;
-        private readonly string _file;
-        private HttpListener _listener;
-
-        public SessionServer(int port, string file)
+        public static HttpListener Start(int port, string file)
         {
-            _port = port;
-            _file = file;
-        }
-
-        public void Start()
-        {
-            _listener = Listener.Serve($"http://127.0.0.1:{_port}/", request =>
+            return Listener.Serve($"http://127.0.0.1:{port}/", request =>
             {
                 JToken filter;
                 using (var reader = new StreamReader(request.InputStream))
                     filter = JArray.Parse(reader.ReadToEnd())[0]["GuestSessionInfo"];
                 var codes = filter["sessionCodes"].Select(c => (string)c).ToList();
                 var ids = filter["sessionIDs"].Select(c => (string)c).ToList();
-                var sessions = JArray.Parse(File.ReadAllText(_file)).Where(s => codes.Contains((string)s["Code"]) || ids.Contains((string)s["SessionID"]));
+                var sessions = JArray.Parse(File.ReadAllText(file)).Where(s => codes.Contains((string)s["Code"]) || ids.Contains((string)s["SessionID"]));
                 return Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { ResponseInfoMap = new { GuestSessionInfo = new { Sessions = sessions } } }));
             });
         }
-
-        public void Stop() => _listener.Stop();
     }
 }

@@ -7,27 +7,15 @@ using System.Net;
 
 namespace ApiServer
 {
-    public class UpdateServer
+    public static class UpdateServer
     {
-        private readonly int _port;
-        private readonly string _folder;
-        private HttpListener _listener;
-
-        public UpdateServer(int port, string folder)
+        public static HttpListener Start(int port, string folder)
         {
-            _port = port;
-            _folder = folder;
-        }
-
-        public void Start()
-        {
-            _listener = Listener.Serve($"http://127.0.0.1:{_port}/", request =>
+            return Listener.Serve($"http://127.0.0.1:{port}/", request =>
             {
-                string file = Path.Combine(_folder, Path.GetFileName(request.Url.AbsolutePath));
+                string file = Path.Combine(folder, Path.GetFileName(request.Url.AbsolutePath));
                 return File.Exists(file) ? File.ReadAllBytes(file) : null;
             });
         }
-
-        public void Stop() => _listener.Stop();
     }
 }
