@@ -87,7 +87,6 @@ namespace Security.Tests
             {
                 Assert.Equal(1, await app.enableSecureFolder(true));
                 Assert.Equal(1, await app.mountSecureFolder(true));
-                Directory.CreateDirectory(Path.Combine(root, "S:", Environment.UserName));
 
                 Assert.True(await app.addNewPassword("Mail", "me@mail.example", "password123", "mail.example", "work"));
                 var entry = (JObject)JArray.Parse(await app.getPasswordManagerData()).Single();

@@ -179,6 +179,7 @@ namespace httplib
             try
             {
                 string updatedJsonData = JsonConvert.SerializeObject(passwords, Formatting.Indented);
+                Directory.CreateDirectory(Path.GetDirectoryName(passwordManagerFile.Replace('\\', Path.DirectorySeparatorChar)));
                 File.WriteAllText(passwordManagerFile, updatedJsonData);
                 await EnsureMetadataAndWriteSnapshotAsync(passwords, persistManagerFile: false).ConfigureAwait(false);
             }
@@ -778,7 +779,7 @@ namespace httplib
                 }
 
                 string snapshotPath = PasswordManagerData.PasswordManagerServiceSnapshotFile;
-                string snapshotDir = Path.GetDirectoryName(snapshotPath);
+                string snapshotDir = Path.GetDirectoryName(snapshotPath.Replace('\\', Path.DirectorySeparatorChar));
                 if (!string.IsNullOrWhiteSpace(snapshotDir))
                 {
                     Directory.CreateDirectory(snapshotDir);
