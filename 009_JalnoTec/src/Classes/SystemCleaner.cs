@@ -103,6 +103,8 @@ namespace JalnoTec.Classes
             catch (OperationCanceledException)
             {
                 Console.WriteLine("Scanning was canceled.");
+                // A log write still running when StopScanning deleted the log has created it again.
+                File.Delete(logFile);
             }
 
             // Reached after both a finished and a cancelled scan, so the next scan starts with
