@@ -73,10 +73,11 @@ namespace JalnoTec.Classes
                 // file first.
                 File.WriteAllText(logFile, logContent.ToString());
 
-                // Categories run one after another; a cancellation between them surfaces as
-                // OperationCanceledException in the catch below.
+                // Categories run one after another; a cancellation between them, or inside the
+                // last one, surfaces as OperationCanceledException in the catch below.
                 foreach (var category in categories)
                     await scanCategory(category);
+                cancellationToken.ThrowIfCancellationRequested();
 
                 Console.WriteLine("Scan Finished");
 
