@@ -90,7 +90,8 @@ namespace CommonLib
 
                         if (validItems.Count > 0)
                         {
-                            await EnsureMetadataAndWriteSnapshotAsync(validItems, persistManagerFile: true).ConfigureAwait(false);
+                            // Every entry read is written back, so the skipped ones stay in the file.
+                            await EnsureMetadataAndWriteSnapshotAsync(items, persistManagerFile: true).ConfigureAwait(false);
                             return JsonConvert.SerializeObject(validItems);
                         }
                         else
@@ -226,7 +227,7 @@ namespace CommonLib
         {
             domain = FormatURL(domain);
             var faviconUrl = $"https://t1.gstatic.com/faviconV2?client=SOCIAL&type=FAVICON&fallback_opts=TYPE,SIZE,URL&url={domain}&size=64";
-            var savePath = "favicon.png"; // Temporary location to store the favicon
+            var savePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png"); // Own temporary file for each download
 
             try
             {
@@ -245,6 +246,10 @@ namespace CommonLib
                     Logfunctions.Log("DEBUG", "Inner Exception Stack Trace: " + ex.InnerException.StackTrace, ConsoleColor.White);
                 }
             }
+            finally
+            {
+                File.Delete(savePath);
+            }
 
             return null;  // Return null if fetching fails
         }
@@ -253,7 +258,7 @@ namespace CommonLib
         private static async Task<string> GetLogoFromClearbit(string domain)
         {
             var logoUrl = $"https://logo.clearbit.com/{domain}";
-            var savePath = "logo.png"; // Temporary location to store the logo
+            var savePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png"); // Own temporary file for each download
 
             try
             {
@@ -271,6 +276,10 @@ namespace CommonLib
                     Logfunctions.Log("DEBUG", "Inner Exception: " + ex.InnerException.Message, ConsoleColor.White);
                     Logfunctions.Log("DEBUG", "Inner Exception Stack Trace: " + ex.InnerException.StackTrace, ConsoleColor.White);
                 }
+            }
+            finally
+            {
+                File.Delete(savePath);
             }
 
             return null;  // Return null if fetching fails
@@ -700,7 +709,8 @@ namespace CommonLib
                     continue;
                 }
 
-                if (string.IsNullOrWhiteSpace(item.PasswordHash))
+                // A 64-digit hash is the former unsalted SHA-256 and is computed again.
+                if (string.IsNullOrWhiteSpace(item.PasswordHash) || item.PasswordHash.Length == 64)
                 {
                     if (!string.IsNullOrWhiteSpace(item.Password))
                     {
@@ -804,7 +814,7 @@ namespace CommonLib
                 return string.Empty;
             }
 
-            return Hash.ComputeSha256Hash(password) ?? string.Empty;
+            return PasswordSecurity.HashPasswordForMachine(password);
         }
 
         private static string NormalizeBreachStatus(string status)

@@ -446,8 +446,8 @@ namespace CommonLib
                 case 4723: return "Password Change Attempt";
                 case 4724: return "Password Reset Attempt";
                 case 4704: return "User Rights Assignment Changed";
-                case 4727: return "Group Membership Added";
-                case 4731: return "Group Membership Removed";
+                case 4727: return "Global Group Created";
+                case 4731: return "Local Group Created";
                 case 4781: return "Account Renamed";
                 case 4778: return "RDP Session Reconnected";
                 case 4779: return "RDP Session Disconnected";

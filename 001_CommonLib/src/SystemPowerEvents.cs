@@ -207,10 +207,10 @@ namespace CommonLib
                     return new
                     {
                         Process = ReadXmlData(eventDoc, nsmgr, "param1"),
-                        Reason = ReadXmlData(eventDoc, nsmgr, "param2"),
-                        ShutdownType = ReadXmlData(eventDoc, nsmgr, "param3"),
-                        Comment = ReadXmlData(eventDoc, nsmgr, "param4"),
-                        User = ReadXmlData(eventDoc, nsmgr, "param5"),
+                        Reason = ReadXmlData(eventDoc, nsmgr, "param3"),
+                        ShutdownType = ReadXmlData(eventDoc, nsmgr, "param5"),
+                        Comment = ReadXmlData(eventDoc, nsmgr, "param6"),
+                        User = ReadXmlData(eventDoc, nsmgr, "param7"),
                         StopProcess = ReadXmlData(eventDoc, nsmgr, "param7")
                     };
                 }

@@ -16,9 +16,9 @@ namespace Config
         /// </summary>
         /// <param name="key">The configuration key to update.</param>
         /// <param name="value">The new value to assign.</param>
-        public static void UpdateMainAppConfiguration(string key, string value)
+        public static bool UpdateMainAppConfiguration(string key, string value)
         {
-            SetConfig(key, value);
+            return SetConfig(key, value);
         }
         /// <summary>
         /// Retrieves a configuration value from the main application's configuration file.

@@ -87,7 +87,8 @@ namespace httplib
 
                         if (validItems.Count > 0)
                         {
-                            await EnsureMetadataAndWriteSnapshotAsync(validItems, persistManagerFile: true).ConfigureAwait(false);
+                            // Every entry read is written back, so the skipped ones stay in the file.
+                            await EnsureMetadataAndWriteSnapshotAsync(passwords, persistManagerFile: true).ConfigureAwait(false);
                             return JsonConvert.SerializeObject(validItems);
                         }
 
@@ -216,7 +217,7 @@ namespace httplib
         {
             domain = FormatURL(domain);
             string url = $"https://t1.gstatic.com/faviconV2?client=SOCIAL&type=FAVICON&fallback_opts=TYPE,SIZE,URL&url={domain}&size=64";
-            string savePath = "favicon.png";
+            string savePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
 
             try
             {
@@ -234,12 +235,16 @@ namespace httplib
                 }
                 return null;
             }
+            finally
+            {
+                File.Delete(savePath);
+            }
         }
 
         private static async Task<string> GetLogoFromClearbit(string domain)
         {
             string url = $"https://logo.clearbit.com/{domain}";
-            string savePath = "logo.png";
+            string savePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
 
             try
             {
@@ -256,6 +261,10 @@ namespace httplib
                     Logfunctions.Log("DEBUG", $"Inner Exception Stack Trace: {ex.InnerException.StackTrace}", ConsoleColor.White);
                 }
                 return null;
+            }
+            finally
+            {
+                File.Delete(savePath);
             }
         }
 
@@ -700,7 +709,8 @@ namespace httplib
                     continue;
                 }
 
-                if (string.IsNullOrWhiteSpace(item.PasswordHash) && !string.IsNullOrWhiteSpace(item.Password))
+                // A 64-digit hash is the former unsalted SHA-256 and is computed again.
+                if ((string.IsNullOrWhiteSpace(item.PasswordHash) || item.PasswordHash.Length == 64) && !string.IsNullOrWhiteSpace(item.Password))
                 {
                     try
                     {
@@ -813,7 +823,7 @@ namespace httplib
                 return string.Empty;
             }
 
-            return Hash.ComputeSha256Hash(password) ?? string.Empty;
+            return PasswordSecurity.HashPasswordForMachine(password);
         }
 
         private static string NormalizeBreachStatus(string status)

@@ -19,8 +19,8 @@ namespace InstallerApp.Localization
         /// </summary>
         private readonly Dictionary<string, string> _strings = new Dictionary<string, string>
         {
-            { "dialogs.cancelbutton", "Cancel" },
-            { "dialogs.closebutton", "Close" },
+            { "dialogs.cancelbutton", "Annuler" },
+            { "dialogs.closebutton", "Fermer" },
             { "dialogs.button.cancel", "Annuler" },
             { "dialogs.button.no", "Non" },
             { "dialogs.button.ok", "OK" },

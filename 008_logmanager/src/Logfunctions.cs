@@ -236,9 +236,13 @@ namespace logmanager
             }
             catch (Exception ex)
             {
-                // The failure is reported to the main log whichever file failed, and the caller
-                // still appends to the oversized file.
-                Log("ERROR", "Could not rotate error log: " + ex.Message, ConsoleColor.White);
+                // The failure is reported to the main log, or to the console when the main log
+                // itself failed, as Log would try that rotation again. The caller still appends
+                // to the oversized file.
+                if (logpath == JalnoTecData.IGErrorLogFile)
+                    Console.WriteLine("Could not rotate error log: " + ex.Message);
+                else
+                    Log("ERROR", "Could not rotate error log: " + ex.Message, ConsoleColor.White);
             }
         }
     }

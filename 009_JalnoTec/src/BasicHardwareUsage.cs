@@ -33,6 +33,8 @@ namespace JalnoTec
                 // Without admin rights the script is sent to the service pipe instead.
                 if (!JalnoTecData.resetPerformanceTried && ex.Message.Contains("was read from the registry"))
                 {
+                    // The repair is tried once; later polls only return 0.
+                    JalnoTecData.resetPerformanceTried = true;
                     string psScriptPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Helpers", "repairPerfCounters.ps1");
                     if (!ProcessManager.ElevatedPrivileges.IsUserAdmin())
                     {

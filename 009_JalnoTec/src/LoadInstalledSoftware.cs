@@ -70,10 +70,10 @@ namespace JalnoTec
                                     if (subkey == null) continue;
 
                                     string displayName = subkey.GetValue("DisplayName")?.ToString();
-                                    // Only a SystemComponent value of 1 marks a system component.
-                                    // Such entries are skipped while includeSystemComponents is
-                                    // false.
-                                    bool isSystemComponent = subkey.GetValue("SystemComponent") != null && (int)subkey.GetValue("SystemComponent") == 1;
+                                    // Only a SystemComponent value of 1, of any value type, marks
+                                    // a system component. Such entries are skipped while
+                                    // includeSystemComponents is false.
+                                    bool isSystemComponent = subkey.GetValue("SystemComponent")?.ToString() == "1";
 
                                     if (!string.IsNullOrEmpty(displayName) && !softwareNames.Contains(displayName))
                                     {

@@ -74,7 +74,7 @@ namespace JalnoTec
 
         public static async Task UpgradeAllPackages(Func<string, Task> onOutputReceived)
         {
-            await RunWingetCommandAsync("upgrade all --disable-interactivity", onOutputReceived);
+            await RunWingetCommandAsync("upgrade --all --disable-interactivity", onOutputReceived);
         }
 
         public static async Task UpgradePackage(string name, Func<string, Task> onOutputReceived)
@@ -104,7 +104,7 @@ namespace JalnoTec
         /// </summary>
         private static async Task RunWingetCommandAsync(string arguments, Func<string, Task> onOutputReceived)
         {
-            Process process = new Process
+            using Process process = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {
@@ -155,7 +155,8 @@ namespace JalnoTec
             try
             {
                 string result = RunWingetCommand("--version");
-                return !string.IsNullOrEmpty(result);
+                // RunWingetCommand reports a winget that could not be started as "Error: ...".
+                return !string.IsNullOrEmpty(result) && !result.StartsWith("Error: ");
             }
             catch (Exception)
             {
@@ -194,7 +195,7 @@ namespace JalnoTec
             await InstallAppxPackage(Path.Combine(tempFolderPath, "Microsoft.DesktopAppInstaller_8wekyb3d8bbwe.msixbundle"));
             await Classes.CefSettingsCallbacks.runJS("progress(70)");
             // Aktualisieren von WinGet und seinen Abhängigkeiten
-            RunWingetCommand("upgrade --accept-package-agreements --accept-source-agreements");
+            RunWingetCommand("upgrade --all --accept-package-agreements --accept-source-agreements");
             await Classes.CefSettingsCallbacks.runJS("progress(80)");
             return true;
         }
@@ -216,7 +217,7 @@ namespace JalnoTec
             try
             {
 
-                Process process = new Process
+                using Process process = new Process
                 {
                     StartInfo =
                 {

@@ -43,10 +43,20 @@ namespace ServiceNet
 
             try
             {
-                // The loop exits only through an exception, after which the listener is closed.
+                // A failed receive, such as a reset from a client port that has closed, is logged
+                // and the loop goes on. Any other exception ends the loop and closes the listener.
                 while (true)
                 {
-                    UdpReceiveResult result = await listener.ReceiveAsync();
+                    UdpReceiveResult result;
+                    try
+                    {
+                        result = await listener.ReceiveAsync();
+                    }
+                    catch (SocketException e)
+                    {
+                        Logfunctions.DNSService_Log("ERROR", "Error receiving a DNS query: " + e.Message, ConsoleColor.White);
+                        continue;
+                    }
                     byte[] bytes = result.Buffer;
                     var remoteEP = result.RemoteEndPoint;
                     // Each datagram is handled on its own task so a slow upstream lookup does not
@@ -297,13 +307,19 @@ namespace ServiceNet
                 {
                     upstreamClient.Connect(upstreamEndpoint);
                     await upstreamClient.SendAsync(queryBytes, queryBytes.Length);
-                    UdpReceiveResult result = await upstreamClient.ReceiveAsync();
+                    // A reply that does not come within two seconds counts as a failed attempt.
+                    Task<UdpReceiveResult> receive = upstreamClient.ReceiveAsync();
+                    if (await Task.WhenAny(receive, Task.Delay(2000)) != receive)
+                        throw new TimeoutException("No reply from the upstream DNS server");
+                    UdpReceiveResult result = await receive;
                     await listener.SendAsync(result.Buffer, result.Buffer.Length, clientEP);
                 }
             }
             catch (Exception e)
             {
-                Logfunctions.DNSService_Log("ERROR", "Error forwarding query to upstream DNS: " + e.Message, ConsoleColor.White);                
+                Logfunctions.DNSService_Log("ERROR", "Error forwarding query to upstream DNS: " + e.Message, ConsoleColor.White);
+                // The caller retries a failed attempt.
+                throw;
             }
         }
 
@@ -324,10 +340,13 @@ namespace ServiceNet
                 responseBuffer[8] = responseBuffer[9] = responseBuffer[10] = responseBuffer[11] = 0x00; // Authority & Additional RRs
 
                 // Copy question section
-                int questionSectionLength = requestBytes.Length - 12;
-                // Everything after the 12-byte header is copied as the question section. The
-                // counts above declare one answer and zero authority or additional records. Data
-                // beyond 496 bytes does not fit the 512-byte buffer.
+                // The question is the name's labels up to its zero byte, then type and class.
+                // Records after it, such as an EDNS record, are not copied, as the counts above
+                // declare one answer and zero authority or additional records.
+                int nameEnd = 12;
+                while (requestBytes[nameEnd] != 0)
+                    nameEnd += requestBytes[nameEnd] + 1;
+                int questionSectionLength = nameEnd + 5 - 12;
                 Array.Copy(requestBytes, 12, responseBuffer, 12, questionSectionLength);
 
                 // Answer Section: Pointer to the domain name (C00C), Type A (0001), Class IN (0001), TTL (0000003C), RDLENGTH (0004), Data (127.0.0.1)

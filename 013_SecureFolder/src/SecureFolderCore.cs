@@ -149,9 +149,9 @@ namespace SecureFolder
             {
                 if (!isAttached())
                 {
-                    if (!IsValidVhd())
+                    if (!IsValidVhd() && !DecryptVHD())
                     {
-                        DecryptVHD();
+                        return false;
                     }
 
                     bool attach = AttachDisk();

@@ -154,7 +154,7 @@ namespace SecureFolder
                     Logfunctions.Log("DEBUG", "Trying to recover folderpwdhash from appdata");
                     string hashfromfile = FileWriteRead.ReadFromFile(securefolder_conf);
 
-                    if (registrylib.Regfunctions.AddRegistryValue(Microsoft.Win32.RegistryHive.CurrentUser, "SOFTWARE\\ValneLin JalnoTec", "folderpwdhash", hashfromfile))
+                    if (!string.IsNullOrEmpty(hashfromfile) && registrylib.Regfunctions.AddRegistryValue(Microsoft.Win32.RegistryHive.CurrentUser, "SOFTWARE\\ValneLin JalnoTec", "folderpwdhash", hashfromfile))
                     {
                         SecureFolderData.SecureFolderPassword = hashfromfile;
                         return true;
@@ -177,10 +177,15 @@ namespace SecureFolder
                 return false;
             }
 
+            // The recovery key is made first, so a cancelled key save stores no password.
+            if (!GenerateSecureFolderKey())
+            {
+                return false;
+            }
+
             FileWriteRead.WriteToFile(securefolder_conf, encryptedFolderPassword);
 
-            if (registrylib.Regfunctions.AddRegistryValue(Microsoft.Win32.RegistryHive.CurrentUser, "SOFTWARE\\ValneLin JalnoTec", "folderpwdhash", encryptedFolderPassword)
-                && GenerateSecureFolderKey())
+            if (registrylib.Regfunctions.AddRegistryValue(Microsoft.Win32.RegistryHive.CurrentUser, "SOFTWARE\\ValneLin JalnoTec", "folderpwdhash", encryptedFolderPassword))
             {
                 SecureFolderData.SecureFolderPassword = encryptedFolderPassword;
                 return true;
@@ -311,8 +316,7 @@ namespace SecureFolder
 
                         if (fileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                         {
-                            FileEncryptor.SaveKeyToFile(fileDialog.FileName, keybytes);
-                            success = true;
+                            success = FileEncryptor.SaveKeyToFile(fileDialog.FileName, keybytes);
                         }
                         else
                         {

@@ -53,8 +53,12 @@ namespace SessionManager
                 Console.WriteLine("Post Values: " + JsonConvert.SerializeObject(requestParams.Where(p => p.Key != "password" && p.Key != "api_key").ToDictionary(p => p.Key, p => p.Value)));
                 Console.WriteLine(result);
                 //Get data from server
-                var serverResponse = JsonConvert.DeserializeObject<dynamic>(result);
-                string token = serverResponse.token;
+                var serverResponse = JsonConvert.DeserializeObject<dynamic>(result ?? "");
+                string token = serverResponse?.token;
+                if (string.IsNullOrWhiteSpace(token))
+                {
+                    return await ServerResponder.ReplyToServer("error", "No response returned from server", 8000, null);
+                }
                 token = token.Trim();
                 //Trying to dissect the hmac and encrpyted string
                 result = await Validator.VerifySecureToken(token);
@@ -310,6 +314,9 @@ namespace SessionManager
             User.UserDeviceLicenceInfo.BirthDate = string.Empty;
             User.UserDeviceLicenceInfo.Phone = string.Empty;
             User.UserDeviceLicenceInfo.UserDateRegistered = string.Empty;
+            User.UserDeviceLicenceInfo.Country = string.Empty;
+            User.UserDeviceLicenceInfo.IP = string.Empty;
+            User.UserStatus.jwt = string.Empty;
 
             //Reset Licence Info
             User.UserDeviceLicenceInfo.LicenceKey = "00000000-0000-0000-0000-000000000000";

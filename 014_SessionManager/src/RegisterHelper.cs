@@ -300,7 +300,14 @@ namespace SessionManager
                                 // If that file is not found after writing, the ID goes to the
                                 // 64-bit registry view under HKCU instead.
                                 string deviceidpath = Path.Combine(JalnoTecData.IGCommonDataFolder, "Device.conf");
-                                System.IO.File.WriteAllText(deviceidpath, currentDevice.device_id);
+                                try
+                                {
+                                    System.IO.File.WriteAllText(deviceidpath, currentDevice.device_id);
+                                }
+                                catch (Exception ex)
+                                {
+                                    Logfunctions.Log("ERROR", "Could not write Device.conf: " + ex.Message);
+                                }
                                 if (!System.IO.File.Exists(deviceidpath))
                                 {
                                     Logfunctions.Log($"ERROR", $"Failed to save Device ID to configuration, will try to save to registry: '{currentDevice.device_id}'");

@@ -189,10 +189,8 @@ namespace SessionManager
                     }
                     else
                     {
-                        Status = "success";
-                        Message = "No Data";
+                        // A reply without a data claim keeps the token's status and message.
                         Data = "";
-                        Timestamp = Timestamp;
                     }
 
                 }

@@ -81,5 +81,18 @@ namespace cipherlib
             using (var pbkdf2 = new Rfc2898DeriveBytes(password, salt, HashIterations, HashAlgorithmName.SHA256))
                 return $"{HashIterations}.{Convert.ToBase64String(salt)}.{Convert.ToBase64String(pbkdf2.GetBytes(32))}";
         }
+
+        /// <summary>
+        /// A PBKDF2-SHA256 hash (Base64) salted with this machine's entropy, so that equal
+        /// passwords on one machine still hash alike for the advisor's reuse check; "" when empty.
+        /// </summary>
+        public static string HashPasswordForMachine(string password)
+        {
+            if (string.IsNullOrEmpty(password))
+                return "";
+            byte[] salt = Encoding.UTF8.GetBytes("ValneLin JalnoTec " + Encoding.UTF8.GetString(Entropy(EntropyOption.MachineSid)));
+            using (var pbkdf2 = new Rfc2898DeriveBytes(password, salt, HashIterations, HashAlgorithmName.SHA256))
+                return Convert.ToBase64String(pbkdf2.GetBytes(32));
+        }
     }
 }

@@ -94,6 +94,7 @@ namespace CefSharp
 
     public class LoadErrorEventArgs : EventArgs
     {
+        public IFrame Frame { get; set; }
         public string ErrorText { get; set; }
         public string FailedUrl { get; set; }
     }

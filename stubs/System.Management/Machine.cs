@@ -118,6 +118,7 @@ namespace System.Management
                         ["NumberOfCores"] = uint.TryParse(Cpu("cpu cores"), out uint cores) ? cores : (uint)Environment.ProcessorCount,
                         ["NumberOfEnabledCore"] = uint.TryParse(Cpu("cpu cores"), out cores) ? cores : (uint)Environment.ProcessorCount,
                         ["NumberOfLogicalProcessors"] = (uint)Environment.ProcessorCount,
+                        ["ThreadCount"] = (uint)Environment.ProcessorCount,
                         ["MaxClockSpeed"] = double.TryParse(Cpu("cpu MHz"), NumberStyles.Float, CultureInfo.InvariantCulture, out double mhz) ? (uint)mhz : 0u,
                         ["L3CacheSize"] = uint.TryParse((Cpu("cache size") ?? "").Split(' ')[0], out uint cache) ? cache : 0u,
                         ["VirtualizationFirmwareEnabled"] = Regex.IsMatch(Cpu("flags") ?? "", @"\b(vmx|svm)\b"),

@@ -203,6 +203,14 @@ namespace System.Management
             return DateTime.SpecifyKind(local.AddMinutes(-offsetMinutes), DateTimeKind.Utc).ToLocalTime();
         }
 
+        /// <summary>A DMTF interval, "ddddddddHHMMSS.mmmmmm:000", as a time span.</summary>
+        public static TimeSpan ToTimeSpan(string dmtfTimespan)
+        {
+            return new TimeSpan(int.Parse(dmtfTimespan.Substring(0, 8), CultureInfo.InvariantCulture), int.Parse(dmtfTimespan.Substring(8, 2), CultureInfo.InvariantCulture),
+                int.Parse(dmtfTimespan.Substring(10, 2), CultureInfo.InvariantCulture), int.Parse(dmtfTimespan.Substring(12, 2), CultureInfo.InvariantCulture))
+                + TimeSpan.FromTicks(long.Parse(dmtfTimespan.Substring(15, 6), CultureInfo.InvariantCulture) * 10);
+        }
+
         public static string ToDmtfDateTime(DateTime date)
         {
             var offset = TimeZoneInfo.Local.GetUtcOffset(date);

@@ -256,6 +256,9 @@ namespace JalnoTec.Classes
                 //Error Loading
                 cefMain.LoadError += (sender, args) =>
                 {
+                    // A failing subframe, such as an embedded iframe, leaves the loaded page as it is.
+                    if (!args.Frame.IsMain)
+                        return;
                     // A certificate date error is treated as a wrong system clock, and the process
                     // is ended.
                     if (args.ErrorText.Contains("ERR_CERT_DATE_INVALID"))
@@ -266,8 +269,8 @@ namespace JalnoTec.Classes
                     if (args.ErrorText.Contains("ERR_CONNECTION_REFUSED"))
                     {
                         Logfunctions.Log("ERROR", "Cannot load URL: " + args.ErrorText, ConsoleColor.White);
-                        // Both network-failure branches store code "1" before showing the offline
-                        // page.
+                        // A refused connection stores code "1" and no connection code "2" before
+                        // showing the offline page.
                         InitializedForms.fallbackError = "1";
                         cefMain.LoadHtml(fallbackHtml);
                     }
@@ -275,7 +278,7 @@ namespace JalnoTec.Classes
                     else if (args.ErrorText.Contains("ERR_NAME_NOT_RESOLVED") || args.ErrorText.Contains("ERR_INTERNET_DISCONNECTED") || args.ErrorText.Contains("ERR_NETWORK_IO_SUSPENDED"))
                     {
                         Logfunctions.Log("ERROR", "Cannot load URL (" + args.FailedUrl + "): " + args.ErrorText, ConsoleColor.White);
-                        InitializedForms.fallbackError = "1";
+                        InitializedForms.fallbackError = "2";
                         cefMain.LoadHtml(fallbackHtml);
                     }
                     else if (!args.ErrorText.Contains("ERR_ABORTED"))
@@ -334,7 +337,7 @@ namespace JalnoTec.Classes
             {
                 string thisUrl = cefMain.Address;
                 //Checking fallbackhTML to ignore injecting javascript
-                if (thisUrl.Contains("data"))
+                if (thisUrl.StartsWith("data:"))
                 {
                     InitializedForms.infallbackHtml = true;
                 }

@@ -91,7 +91,7 @@ namespace JalnoTec.Classes
             {
                 // CCheck all physical media
                 var query = new ObjectQuery("SELECT SerialNumber FROM Win32_PhysicalMedia");
-                var searcher = new ManagementObjectSearcher(query);
+                using var searcher = new ManagementObjectSearcher(query);
                 // Only the first usable serial in WMI enumeration order is hashed and returned.
                 foreach (ManagementObject disk in searcher.Get())
                 {

@@ -35,13 +35,19 @@ namespace JalnoTec.Classes
         }
 
         /// <summary>
-        /// If the cleanup throws, the rescheduling below is not reached and no further run is set
-        /// up.
+        /// A cleanup that throws is logged, and the next run is still set up.
         /// </summary>
         private static async Task OnHourChange()
         {
             // Perform tasks
-            await performSystemCleanerTasks();
+            try
+            {
+                await performSystemCleanerTasks();
+            }
+            catch (Exception ex)
+            {
+                logmanager.Logfunctions.Log("ERROR", "Scheduled system cleanup failed: " + ex.Message);
+            }
 
             // Repeat the timer logic
             StartHourlyTaskChecker();

@@ -740,7 +740,8 @@ namespace JalnoTec.Classes
             bool showGUI = true;
             if (exePath.ToLower().Contains("msiexec"))
             {
-                arguments = $"/c {exePath.Replace("/I", "/X")}";
+                // The whole uninstall string is run, so switches after a quoted msiexec path stay.
+                arguments = $"/c {uninstallpath.Replace("/I", "/X")}";
                 exePath = "cmd";
                 showGUI = false;
             }
@@ -840,9 +841,10 @@ namespace JalnoTec.Classes
             });
             if (runWithId)
             {
+                // The run by ID decides the result, so its own errors are counted from zero.
+                errorCount = 0;
                 await LoadSoftwareUpdates.UpgradePackagebyId(id, async (output) =>
                 {
-                    errorCount = 0;
                     string escapedOutput = EscapeJsString(output);
 
                     finalScript = "receiveProgress(\"" + escapedOutput + "\")";
@@ -1670,11 +1672,14 @@ namespace JalnoTec.Classes
             }
             else
             {
+                // The page calls on its own thread, so the form is changed on the UI thread.
+                Program.FrmN.Invoke((MethodInvoker)delegate
+                {
+                    Program.FrmN.TopMost = true;
+                    Program.FrmN.BringToFront();
 
-                Program.FrmN.TopMost = true;
-                Program.FrmN.BringToFront();
-
-                Program.FrmN.TopMost = false;
+                    Program.FrmN.TopMost = false;
+                });
             }
         }
 

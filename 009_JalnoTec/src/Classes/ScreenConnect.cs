@@ -77,7 +77,7 @@ namespace JalnoTec.Classes
                 // polling can still use it.
                 ILogger logger = new logmanager.Logger();
                 var result = await ServiceUtil.StopAndUninstallService(partialServiceName, logger);
-                ScreenConnectData.IsScreenConnectRunning = result;
+                ScreenConnectData.IsScreenConnectRunning = !result;
                 ScreenConnectData.ScreenConnectWasRunLocally = false;
                 if(result)
                     ScreenConnectData.lastCode = string.Empty;
@@ -479,8 +479,8 @@ namespace JalnoTec.Classes
         /// <summary>Executes JS to show disconnected screenconnect GUI on dashboard</summary>
         private static void ShowAsDisconnected(bool removeCode = false)
         {
-            // The bool is written into the script text as True or False.
-            CefSettingsCallbacks.cefMain.EvaluateScriptAsync($"ShowAsDisconnected({removeCode})");
+            // The bool is written into the script text as the script's true or false.
+            CefSettingsCallbacks.cefMain.EvaluateScriptAsync($"ShowAsDisconnected({(removeCode ? "true" : "false")})");
             Logfunctions.Log("DEBUG", "ShowAsDisconnected was performed", ConsoleColor.White);
         }
 

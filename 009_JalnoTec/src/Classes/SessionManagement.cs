@@ -16,11 +16,10 @@ namespace JalnoTec.Classes
         public static void HandleCloseMessage()
         {
             Logfunctions.Service_Log("ERROR", "Received a CLOSE_APP request. Closing.", ConsoleColor.White);
+            // CEF is shut down first, then the pipe operations are cancelled and the process exits.
             try
             {
-                // Environment.Exit does not return normally, so the lines after this block run
-                // only if it throws.
-                Environment.Exit(0);
+                CefSharp.Cef.Shutdown();
             }
             catch (Exception e)
             {

@@ -106,6 +106,7 @@ namespace JalnoTec.Classes
                 Console.WriteLine("Scanning was canceled.");
                 // A log write still running when StopScanning deleted the log has created it again.
                 File.Delete(logFile);
+                await CefSettingsCallbacks.cefMain.EvaluateScriptAsync("scanCancelled()");
             }
 
             // Reached after both a finished and a cancelled scan, so the next scan starts with
@@ -113,7 +114,6 @@ namespace JalnoTec.Classes
             totalFileFoundInScan = 0;
             totalSizetoRemove = 0;
             fileList.Clear();
-            await CefSettingsCallbacks.cefMain.EvaluateScriptAsync("scanCancelled()");
         }
 
         public static async Task scanCategory(string category)
@@ -695,9 +695,8 @@ namespace JalnoTec.Classes
                 await PipeClient.SendFunctionToPipe("DeleteFile", new string[] { filePath }, "JalnoTecServicePipe");
 
                 bool Existscheck = IOChecks.FileExists(filePath);
-                // Returns false even after the hand-off, so the caller does not count the file as
-                // cleaned here.
-                return false;
+                // The file counts as cleaned once the service has removed it.
+                return !Existscheck;
             }
 
             return false;
@@ -993,7 +992,8 @@ namespace JalnoTec.Classes
                 string currentDayOfWeek = currentDateTime.DayOfWeek.ToString().ToLower();
                 string currentTime = currentDateTime.ToString("HH:mm");
 
-                foreach (var task in tasks)
+                // A copy is walked, so a one-time task can leave the list that later saves write.
+                foreach (var task in tasks.ToList())
                 {
                     bool isScheduledToday = false;
 
@@ -1039,6 +1039,7 @@ namespace JalnoTec.Classes
                                 // A "once" task is removed from the file instead of being marked
                                 // as performed, so it cannot run again.
                                 await DeleteSystemTask(task.Id.ToString());
+                                tasks.Remove(task);
                             }
                         }
                     }

@@ -831,8 +831,15 @@ namespace JalnoTec.Forms
             {
                 case WMSZ_LEFT:
                 case WMSZ_TOPLEFT:
+                    rect.Left = rect.Right - newWidth;
+                    rect.Top = rect.Bottom - newHeight;
+                    break;
                 case WMSZ_BOTTOMLEFT:
                     rect.Left = rect.Right - newWidth;
+                    rect.Bottom = rect.Top + newHeight;
+                    break;
+                case WMSZ_TOPRIGHT:
+                    rect.Right = rect.Left + newWidth;
                     rect.Top = rect.Bottom - newHeight;
                     break;
                 default:

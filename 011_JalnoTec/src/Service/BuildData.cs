@@ -147,9 +147,10 @@ namespace Service
 
         public static async Task DelayedUserAccountCheck()
         {
-            // This method has no loop, so it collects and compares the account snapshot a single
-            // time, three minutes after it is started.
+            // The account snapshot is collected and compared three minutes after the start and
+            // then every hour, so later account changes are sent too.
             await Task.Delay(TimeSpan.FromMinutes(3));
+            while (true)
             {
                 try
                 {
@@ -173,6 +174,7 @@ namespace Service
                 {
                     Logfunctions.Log("ERROR", "Error in DelayedUserAccountCheck: " + ex.Message, ConsoleColor.White);
                 }
+                await Task.Delay(TimeSpan.FromHours(1));
             }
         }
 

@@ -37,32 +37,40 @@ namespace Service
 
         private static async void SendPingFromService(object source, ElapsedEventArgs e)
         {
-            if (string.IsNullOrEmpty(SessionManager.enums.User.UserDeviceLicenceInfo.DeviceID))
+            // An exception here would end the service, as nothing awaits this handler.
+            try
             {
-                string path = Path.Combine(JalnoTecData.IGCommonDataFolder, "Device.conf");
-                if (File.Exists(path))
+                if (string.IsNullOrEmpty(SessionManager.enums.User.UserDeviceLicenceInfo.DeviceID))
                 {
-                    SessionManager.enums.User.UserDeviceLicenceInfo.DeviceID = File.ReadAllText(path);
-                    Logfunctions.Service_Log("DEBUG", "Current Device ID: " + SessionManager.enums.User.UserDeviceLicenceInfo.DeviceID, ConsoleColor.White);
+                    string path = Path.Combine(JalnoTecData.IGCommonDataFolder, "Device.conf");
+                    if (File.Exists(path))
+                    {
+                        SessionManager.enums.User.UserDeviceLicenceInfo.DeviceID = File.ReadAllText(path);
+                        Logfunctions.Service_Log("DEBUG", "Current Device ID: " + SessionManager.enums.User.UserDeviceLicenceInfo.DeviceID, ConsoleColor.White);
+                    }
+                    else
+                    {
+                        Logfunctions.Service_Log("DEBUG", path + " does not exist", ConsoleColor.White);
+                    }
                 }
-                else
+
+                var sendMessageTask = PipeClient.SendMessageToPipe("test", "JalnoTecPipe", 5000);
+
+                var completedTask = await Task.WhenAny(sendMessageTask, Task.Delay(30000));
+                if (completedTask == sendMessageTask)
                 {
-                    Logfunctions.Service_Log("DEBUG", path + " does not exist", ConsoleColor.White);
+                    var result = await sendMessageTask;
+                    if (result == "test_received")
+                        return;
                 }
+
+                bool isCurrentUserService = true;
+                await Pinger.SendPing(isCurrentUserService);
             }
-
-            var sendMessageTask = PipeClient.SendMessageToPipe("test", "JalnoTecPipe", 5000);
-
-            var completedTask = await Task.WhenAny(sendMessageTask, Task.Delay(30000));
-            if (completedTask == sendMessageTask)
+            catch (Exception ex)
             {
-                var result = await sendMessageTask;
-                if (result == "test_received")
-                    return;
+                Logfunctions.Service_Log("ERROR", "Error in SendPingFromService: " + ex.Message, ConsoleColor.White);
             }
-
-            bool isCurrentUserService = true;
-            await Pinger.SendPing(isCurrentUserService);
 
 
         }

@@ -27,7 +27,7 @@ namespace Service
                 {
                     using (var cts = new CancellationTokenSource(_http.Timeout))
                     {
-                        var resp = await _http.GetAsync(versionUrl, cts.Token).ConfigureAwait(false);
+                        using var resp = await _http.GetAsync(versionUrl, cts.Token).ConfigureAwait(false);
                         resp.EnsureSuccessStatusCode();
                         var json = JObject.Parse(await resp.Content.ReadAsStringAsync().ConfigureAwait(false));
                         string version = (string)json["version"];
@@ -58,7 +58,7 @@ namespace Service
                 {
                     using (var cts = new CancellationTokenSource(_http.Timeout))
                     {
-                        var resp = await _http.GetAsync(integrityUrl, cts.Token).ConfigureAwait(false);
+                        using var resp = await _http.GetAsync(integrityUrl, cts.Token).ConfigureAwait(false);
                         resp.EnsureSuccessStatusCode();
                         var hashContent = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
                         hashContent = hashContent?.Trim();

@@ -66,7 +66,7 @@ namespace wmilb
         {
             try
             {
-                using var searcher = new ManagementObjectSearcher("SELECT L2CacheSize, L3CacheSize, L2CacheSpeed, MaxClockSpeed, Name, ProcessorId, NumberOfCores, NumberOfEnabledCore, NumberOfLogicalProcessors, VirtualizationFirmwareEnabled, Architecture, PowerManagementSupported FROM Win32_Processor");
+                using var searcher = new ManagementObjectSearcher("SELECT L2CacheSize, L3CacheSize, L2CacheSpeed, MaxClockSpeed, Name, ProcessorId, NumberOfCores, NumberOfEnabledCore, NumberOfLogicalProcessors, ThreadCount, VirtualizationFirmwareEnabled, Architecture, PowerManagementSupported FROM Win32_Processor");
                 // ToList runs the query inside the try and while the searcher is still alive. A
                 // lazy Select would run later, after disposal and outside the catch. The other
                 // list sections rely on the same pattern.
@@ -81,7 +81,7 @@ namespace wmilb
                         Name = cpu["Name"]?.ToString(),
                         SocketId = cpu["ProcessorId"]?.ToString(),
                         Cores = cpu["NumberOfCores"],
-                        Threads = cpu["NumberOfEnabledCore"],
+                        Threads = cpu["ThreadCount"],
                         LogicalProcessors = cpu["NumberOfLogicalProcessors"],
                         VirtualizationEnabled = cpu["VirtualizationFirmwareEnabled"],
                         Architecture = TranslateArchitecture(cpu["Architecture"]),
@@ -254,7 +254,7 @@ namespace wmilb
                 // The WHERE clause keeps only adapters whose NetConnectionStatus is 2, so
                 // ConnectionStatus is always 2 in the output.
                 using var searcher = new ManagementObjectSearcher("SELECT Name, MACAddress, Speed, NetConnectionStatus, Manufacturer, DeviceID, AdapterType, ProductName FROM Win32_NetworkAdapter WHERE NetConnectionStatus = 2");
-                // Speed is divided by 1024*1024, so 1000000000 becomes 953.67. A missing Speed
+                // Speed is in bits per second, so 1000000000 becomes 1000 Mbps. A missing Speed
                 // gives 0.
                 return searcher.Get()
                     .Cast<ManagementObject>()
@@ -262,7 +262,7 @@ namespace wmilb
                     {
                         Name = adapter["Name"]?.ToString(),
                         MACAddress = adapter["MACAddress"]?.ToString(),
-                        Speed = adapter["Speed"] != null ? Math.Round(Convert.ToDouble(adapter["Speed"]) / (1024 * 1024 ), 2) : 0, // Convert to Mbps
+                        Speed = adapter["Speed"] != null ? Math.Round(Convert.ToDouble(adapter["Speed"]) / 1000000, 2) : 0, // Convert to Mbps
                         ConnectionStatus = adapter["NetConnectionStatus"],
                         Manufacturer = adapter["Manufacturer"]?.ToString(),
                         DeviceId = adapter["DeviceID"]?.ToString(),

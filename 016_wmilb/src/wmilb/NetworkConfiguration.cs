@@ -131,7 +131,7 @@ namespace wmilb
                         AdapterType = adapterObj?["AdapterType"]?.ToString() ?? "",
                         IsPhysicalAdapter = isPhysicalAdapter,
                         LinkSpeedMbps = adapterObj?["Speed"] != null
-                            ? Math.Round(Convert.ToDouble(adapterObj["Speed"], CultureInfo.InvariantCulture) / 1048576.0, 2)
+                            ? Math.Round(Convert.ToDouble(adapterObj["Speed"], CultureInfo.InvariantCulture) / 1000000.0, 2)
                             : 0,
                         IsVirtualOrTunnelAdapter = IsVirtualOrTunnelAdapter(
                             description,

@@ -210,9 +210,9 @@ namespace wmilb
                         {
                             if (profile["PasswordAge"] != null)
                             {
-                                // PasswordAge is read as seconds, so 7,776,000 becomes 90 days. A
-                                // negative value leaves the field null.
-                                double passwordAgeSeconds = Convert.ToDouble(profile["PasswordAge"], CultureInfo.InvariantCulture);
+                                // PasswordAge is a DMTF interval, so "00000090000000.000000:000"
+                                // becomes 90 days. A negative value leaves the field null.
+                                double passwordAgeSeconds = ManagementDateTimeConverter.ToTimeSpan(profile["PasswordAge"].ToString()).TotalSeconds;
                                 if (passwordAgeSeconds >= 0)
                                 {
                                     passwordAgeDays = Math.Round(passwordAgeSeconds / 86400.0, 2);
@@ -330,12 +330,11 @@ namespace wmilb
             // Only these exact values are named; any other value gives "Unknown".
             return accountType switch
             {
-                512 => "Domain User",
-                513 => "Normal Account",
-                514 => "Computer Account",
-                544 => "Interdomain Trust Account",
-                553 => "Security Identifier (SID) History",
-                558 => "Group Managed Service Account",
+                256 => "Temporary Duplicate Account",
+                512 => "Normal Account",
+                2048 => "Interdomain Trust Account",
+                4096 => "Workstation Trust Account",
+                8192 => "Server Trust Account",
                 _ => "Unknown",
             };
         }

@@ -117,9 +117,10 @@ namespace wmilb
                     eventHandler?.Invoke(this, args);
                 };
 
-                // Add the watcher to the dictionary with the specified identifier.
-                watchers.Add(identifier, watcher);
+                // The watcher is added to the dictionary with the specified identifier once it has
+                // started, so a watcher that failed to start does not block the identifier.
                 watcher.Start();
+                watchers.Add(identifier, watcher);
 
                 return true;
             }

@@ -451,16 +451,19 @@ namespace JalnoTec.ML
                     if (proc == null)
                         return "";
 
+                    // Both streams are read while the process runs, so a full pipe cannot stall it.
                     // The wait is never shorter than 2000 ms, so a timeout of 500 waits 2000. On
                     // timeout the process is killed and whatever output it produced is still
                     // returned.
+                    var stdoutTask = proc.StandardOutput.ReadToEndAsync();
+                    var stderrTask = proc.StandardError.ReadToEndAsync();
                     if (!proc.WaitForExit(Math.Max(2000, timeoutMs)))
                     {
                         try { proc.Kill(); } catch { }
                     }
 
-                    string stdout = proc.StandardOutput.ReadToEnd();
-                    string stderr = proc.StandardError.ReadToEnd();
+                    string stdout = stdoutTask.Result;
+                    string stderr = stderrTask.Result;
                     // Standard output comes before standard error in the result.
                     return (stdout + Environment.NewLine + stderr).Trim();
                 }

@@ -322,6 +322,8 @@ namespace JalnoTec.ML
             var historyToken = await ReadJsonObjectSafeAsync(loginBehaviorHistoryPath, ct).ConfigureAwait(false);
             var users = EnsureObject(historyToken, "users");
             var anomalies = new JArray();
+            // Each user's newest event from earlier runs; events up to it were counted then.
+            var countedUntil = new Dictionary<string, DateTime?>(StringComparer.Ordinal);
             foreach (var xml in accountSecurityArr.OfType<JObject>())
             {
                 var user = xml.Value<string>("Username") ?? "";
@@ -335,6 +337,8 @@ namespace JalnoTec.ML
                 if (string.IsNullOrWhiteSpace(user) || !ts.HasValue) continue;
 
                 var acl = EnsureObject(users, user);
+                if (!countedUntil.ContainsKey(user)) countedUntil[user] = acl.Value<DateTime?>("lastSeenUtc")?.ToUniversalTime();
+                if (countedUntil[user].HasValue && ts.Value <= countedUntil[user].Value) continue;
                 var hours = EnsureObject(acl, "hours");
                 var ips = EnsureObject(acl, "ips");
                 var types = EnsureObject(acl, "types");
@@ -386,7 +390,7 @@ namespace JalnoTec.ML
                 hours[hourKey] = hitHour + 1;
                 if (!string.IsNullOrWhiteSpace(ip)) ips[ip] = hitIp + 1;
                 types[normalizedType] = hitType + 1;
-                acl["lastSeenUtc"] = ts.Value.ToString("o");
+                if (!(acl.Value<DateTime?>("lastSeenUtc")?.ToUniversalTime() > ts.Value)) acl["lastSeenUtc"] = ts.Value.ToString("o");
             }
             TrimObjectPropertyCount(users, 128);
             await WriteJsonAtomicAsync(loginBehaviorHistoryPath, historyToken, ct).ConfigureAwait(false);

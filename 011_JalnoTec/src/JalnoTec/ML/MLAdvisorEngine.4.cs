@@ -36,12 +36,12 @@ namespace JalnoTec.ML
                         using (rec)
                         {
                             var xml = XDocument.Parse(rec.ToXml());
-                            // Duplicate Data names make ToDictionary throw, including two unnamed
-                            // Data elements that both map to the empty key. The catch below then
-                            // ends the whole read and returns the rows gathered so far.
+                            // A Data name that repeats, such as the empty name of unnamed Data
+                            // elements, keeps its first value.
                             var map = xml.Descendants()
                                 .Where(x => x.Name.LocalName == "Data")
-                                .ToDictionary(x => (string)x.Attribute("Name") ?? "", x => x.Value ?? "", StringComparer.OrdinalIgnoreCase);
+                                .GroupBy(x => (string)x.Attribute("Name") ?? "", StringComparer.OrdinalIgnoreCase)
+                                .ToDictionary(g => g.Key, g => g.First().Value ?? "", StringComparer.OrdinalIgnoreCase);
 
                             // An event without a creation time is stamped with the current time
                             // rather than dropped.
@@ -78,8 +78,8 @@ namespace JalnoTec.ML
         }
 
         /// <summary>
-        /// For example, "0x0000000A" and "A" both give "0xA". An all-digit value is read as
-        /// decimal, so "116" gives "0x74", not "0x116".
+        /// For example, "0x0000000A" and "A" both give "0xA". Report codes are hex, so an
+        /// all-digit value such as "116" gives "0x116".
         /// </summary>
         private static string NormalizeBugcheckCode(string raw)
         {
@@ -122,11 +122,6 @@ namespace JalnoTec.ML
             var s = raw.Trim();
             if (s.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
                 return ulong.TryParse(s.Substring(2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out value);
-
-            // The decimal test runs before the hex test, so a string of digits only is never read
-            // as hex.
-            if (Regex.IsMatch(s, "^[0-9]+$"))
-                return ulong.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out value);
 
             if (Regex.IsMatch(s, "^[0-9a-fA-F]+$"))
                 return ulong.TryParse(s, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out value);

@@ -117,13 +117,16 @@ namespace JalnoTec.ML
                         {
                             throw new InvalidOperationException("Unable to start winget process.");
                         }
-                        string output = await p.StandardOutput.ReadToEndAsync().ConfigureAwait(false);
-                        string error = await p.StandardError.ReadToEndAsync().ConfigureAwait(false);
+                        // Both streams are read while the timeout runs, so a stalled winget is killed.
+                        var outputTask = p.StandardOutput.ReadToEndAsync();
+                        var errorTask = p.StandardError.ReadToEndAsync();
                         if (!p.WaitForExit(120000))
                         {
                             try { p.Kill(); } catch { }
                             throw new TimeoutException("winget upgrade command timed out.");
                         }
+                        string output = await outputTask.ConfigureAwait(false);
+                        string error = await errorTask.ConfigureAwait(false);
                         // A non-zero exit still counts as success when stdout has content, so any
                         // table winget printed is trusted and cached.
                         scanSucceeded = p.ExitCode == 0 || !string.IsNullOrWhiteSpace(output);

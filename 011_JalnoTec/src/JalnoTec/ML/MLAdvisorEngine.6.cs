@@ -566,8 +566,9 @@ namespace JalnoTec.ML
                 .OfType<JObject>()
                 .OrderBy(w => (w.Value<double?>("avgPingMs") ?? 9999d) + ((w.Value<double?>("avgJitterMs") ?? 9999d) * 2d) + ((w.Value<double?>("avgPacketLoss") ?? 1d) * 300d) + (w.Value<double?>("avgServerConsistencyMs") ?? 9999d))
                 .ToList();
-            var best = rankedWindows.FirstOrDefault()?["window"]?.ToString() ?? "unknown";
-            var worst = rankedWindows.LastOrDefault()?["window"]?.ToString() ?? "unknown";
+            // A window without samples is neither best nor worst.
+            var best = rankedWindows.FirstOrDefault(w => w.Value<int>("samples") > 0)?["window"]?.ToString() ?? "unknown";
+            var worst = rankedWindows.LastOrDefault(w => w.Value<int>("samples") > 0)?["window"]?.ToString() ?? "unknown";
 
             return new JObject
             {

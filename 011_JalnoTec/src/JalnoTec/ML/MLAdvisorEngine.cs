@@ -271,8 +271,8 @@ namespace JalnoTec.ML
             {
                 var crit = GetCriticality(u.Name, u.Id);
                 // A KEV entry matches when its combined vendor and product text contains the
-                // update name or id, case-insensitively.
-                var kevHit = kev.Any(k => ((k.Vendor + " " + k.Product).IndexOf(u.Name ?? "", StringComparison.OrdinalIgnoreCase) >= 0) || ((k.Vendor + " " + k.Product).IndexOf(u.Id ?? "", StringComparison.OrdinalIgnoreCase) >= 0));
+                // update name or id, case-insensitively. An empty name or id matches nothing.
+                var kevHit = kev.Any(k => (!string.IsNullOrEmpty(u.Name) && (k.Vendor + " " + k.Product).IndexOf(u.Name, StringComparison.OrdinalIgnoreCase) >= 0) || (!string.IsNullOrEmpty(u.Id) && (k.Vendor + " " + k.Product).IndexOf(u.Id, StringComparison.OrdinalIgnoreCase) >= 0));
                 // Base score by criticality, +15 if the available version compares newer, +35 on a
                 // KEV match. Example: high (35) + newer (15) + KEV (35) = 85, which is critical.
                 // Medium (20) + newer (15) = 35, which is medium.

@@ -326,6 +326,8 @@ namespace InstallerApp.Localization
                     "da" => "da",
                     "sv" => "sv",
                     "no" => "no",
+                    "nb" => "no",
+                    "nn" => "no",
                     "pl" => "pl",
                     _ => "en"
                 };

@@ -214,8 +214,8 @@ namespace JalnoTec.Uninstaller
 
         private void CancelButton_Click(object sender, RoutedEventArgs e)
         {
-            // Shutdown with no argument ends the process with exit code 0.
-            Application.Current.Shutdown();
+            // A cancelled uninstall ends the process with its own exit code.
+            Application.Current.Shutdown(EXIT_USER_CANCELLED);
         }
 
         private void CloseButton_Click(object sender, RoutedEventArgs e)

@@ -161,10 +161,14 @@ namespace JalnoTec.Uninstaller
 
             if (s.Status != ServiceControllerStatus.Running)
             {
-                if (args is null || args.Length == 0)
-                    s.Start();
-                else
-                    s.Start(args);
+                // A service that is already starting is only waited for.
+                if (s.Status != ServiceControllerStatus.StartPending)
+                {
+                    if (args is null || args.Length == 0)
+                        s.Start();
+                    else
+                        s.Start(args);
+                }
 
                 s.WaitForStatus(ServiceControllerStatus.Running, timeout);
             }
