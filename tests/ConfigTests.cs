@@ -83,6 +83,25 @@ namespace Security.Tests
         }
     
         [Fact]
+        public void AnOversizedLogThatCannotRotateIsStillWritten()
+        {
+            string log = datalib.JalnoTecData.IGErrorLogFile;
+            File.WriteAllText(log, new string('x', 10 * 1024 * 1024 + 1));
+            // A folder where the rotation would move the log makes every rotation fail.
+            Directory.CreateDirectory(log + ".0");
+            try
+            {
+                logmanager.Logfunctions.Log("ERROR", "after a failed rotation");
+                Assert.EndsWith("after a failed rotation" + Environment.NewLine, File.ReadAllText(log));
+            }
+            finally
+            {
+                Directory.Delete(log + ".0");
+                File.Delete(log);
+            }
+        }
+
+        [Fact]
         public void PipeMessagesReachTheAppAndServicePipes()
         {
             using (var stop = new CancellationTokenSource())

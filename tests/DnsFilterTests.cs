@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using datalib;
 using JalnoTec.Classes;
@@ -18,6 +19,8 @@ namespace Security.Tests
     /// </summary>
     public class DnsFilterTests
     {
+        private static int flakyQueries;
+
         private static readonly Lazy<bool> Started = new Lazy<bool>(() =>
         {
             Directory.CreateDirectory(Path.GetDirectoryName(DnsData.DnsFilterFile));
@@ -28,6 +31,9 @@ namespace Security.Tests
                 while (true)
                 {
                     var query = await upstream.ReceiveAsync();
+                    // The first query for flaky.example is lost on the way, as UDP can lose it.
+                    if (Encoding.ASCII.GetString(query.Buffer).Contains("flaky") && Interlocked.Increment(ref flakyQueries) == 1)
+                        continue;
                     var answer = query.Buffer.Concat(new byte[] { 0xC0, 0x0C, 0, 1, 0, 1, 0, 0, 0, 60, 0, 4, 10, 9, 9, 9 }).ToArray();
                     answer[2] = 0x81; answer[3] = 0x80; answer[7] = 1;
                     await upstream.SendAsync(answer, answer.Length, query.RemoteEndPoint);
@@ -37,12 +43,17 @@ namespace Security.Tests
             return true;
         });
 
+        private static byte[] Query(string name, params byte[] additional)
+        {
+            return new byte[] { 0x12, 0x34, 1, 0, 0, 1, 0, 0, 0, 0, 0, (byte)(additional.Length > 0 ? 1 : 0) }
+                .Concat(name.Split('.').SelectMany(label => new[] { (byte)label.Length }.Concat(Encoding.ASCII.GetBytes(label))))
+                .Concat(new byte[] { 0, 0, 1, 0, 1 }).Concat(additional).ToArray();
+        }
+
         private static string Resolve(string name)
         {
             Assert.True(Started.Value);
-            var query = new byte[] { 0x12, 0x34, 1, 0, 0, 1, 0, 0, 0, 0, 0, 0 }
-                .Concat(name.Split('.').SelectMany(label => new[] { (byte)label.Length }.Concat(Encoding.ASCII.GetBytes(label))))
-                .Concat(new byte[] { 0, 0, 1, 0, 1 }).ToArray();
+            var query = Query(name);
             using (var client = new UdpClient())
             {
                 client.Client.ReceiveTimeout = 5000;
@@ -71,6 +82,22 @@ namespace Security.Tests
             Assert.Equal("127.0.0.1", Resolve("bestcasino.org"));
             Assert.Equal("10.9.9.9", Resolve("allowed.example"));
             Assert.Equal("10.9.9.9", Resolve("ads.example"));
+
+            using (var client = new UdpClient())
+            {
+                client.Client.ReceiveTimeout = 10000;
+                var remote = new IPEndPoint(IPAddress.Any, 0);
+                // A blocked query with an EDNS record gets its question and then the answer.
+                var edns = Query("blocked.example", 0, 0, 41, 16, 0, 0, 0, 0, 0, 0, 0);
+                client.Send(edns, edns.Length, "127.0.0.1", 53);
+                byte[] reply = client.Receive(ref remote);
+                Assert.Equal(new byte[] { 0xC0, 0x0C }, reply.Skip(edns.Length - 11).Take(2));
+                Assert.Equal(edns.Length - 11 + 16, reply.Length);
+                // An upstream reply that never comes is asked for again, once, by the filter.
+                var flaky = Query("flaky.example");
+                client.Send(flaky, flaky.Length, "127.0.0.1", 53);
+                Assert.Equal("10.9.9.9", string.Join(".", client.Receive(ref remote).Skip(flaky.Length + 12)));
+            }
         }
 
         [Fact]

@@ -105,5 +105,32 @@ namespace Security.Tests
             Assert.Equal(1, (int)graph["summary"]["breachedPasswords"]);
             Assert.Equal(30, (int)graph["graph"]["nodes"][1]["riskScore"]);
         }
+
+        [Fact]
+        public async Task AdvisorCountsEachLoginOnceMatchesExploitsByNameAndRanksOnlyMeasuredWindows()
+        {
+            string dataFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ml-" + Guid.NewGuid().ToString("N"))).FullName;
+            Directory.CreateDirectory(Path.Combine(dataFolder, "ML", "cache"));
+            File.WriteAllText(Path.Combine(dataFolder, "ML", "cache", "kev_cache.json"), "[{\"Vendor\":\"Acme\",\"Product\":\"Router\"}]");
+            File.WriteAllText(Path.Combine(dataFolder, "useraccountsecurity.json"),
+                "[{\"Username\":\"alice\",\"TimestampUtc\":\"2026-01-01T08:00:00Z\",\"EventType\":\"Successful Login\"}," +
+                "{\"Username\":\"alice\",\"TimestampUtc\":\"2026-01-02T08:00:00Z\",\"EventType\":\"Successful Login\"}]");
+            var sample = new MLAdvisorEngine.SpeedTestSample { TimestampUtc = DateTime.UtcNow, PingMs = 20 };
+            var updates = new[] { new MLAdvisorEngine.SoftwareUpdateCandidate { Name = "Tool", Id = null, CurrentVersion = "1.0", AvailableVersion = "1.0" } };
+            using (var engine = new MLAdvisorEngine(dataFolder) { SpeedTestProviderAsync = ct => Task.FromResult(sample), UpdatesProviderAsync = ct => Task.FromResult<System.Collections.Generic.IReadOnlyList<MLAdvisorEngine.SoftwareUpdateCandidate>>(updates) })
+            {
+                await engine.StartBootSnapshotAsync();
+                await engine.StartBootSnapshotAsync();
+            }
+
+            var history = JObject.Parse(File.ReadAllText(Path.Combine(dataFolder, "ML", "state", "login_behavior_history.json")));
+            Assert.Equal(2, (int)history["users"]["alice"]["total"]);
+            var update = JObject.Parse(File.ReadAllText(Path.Combine(dataFolder, "ML", "update_risk_prioritization.json")))["prioritizedUpdates"][0];
+            Assert.NotEqual("known_exploited", (string)update["exploitLikelihood"]);
+            var profile = JObject.Parse(File.ReadAllText(Path.Combine(dataFolder, "ML", "network_quality_classification.json")))["timeOfDayCongestionProfile"];
+            string measured = (string)profile["windows"].Single(w => (int)w["samples"] > 0)["window"];
+            Assert.Equal(measured, (string)profile["bestWindow"]);
+            Assert.Equal(measured, (string)profile["worstWindow"]);
+        }
     }
 }

@@ -32,9 +32,10 @@ namespace Security.Tests
 
         private static string Secret => File.ReadAllLines(Conf).First(l => l.StartsWith("jwt_secret=")).Substring(11);
 
-        private static string Sign(string secret, long timestamp)
+        private static string Sign(string secret, long timestamp, string status = "success", bool withData = true)
         {
-            var claims = new[] { new Claim("status", "success"), new Claim("message", "Logged In"), new Claim("code", "200"), new Claim("timestamp", timestamp.ToString()), new Claim("data", "{\"UserInfo\":{\"email\":\"a@b.example\"}}") };
+            var claims = new[] { new Claim("status", status), new Claim("message", "Logged In"), new Claim("code", "200"), new Claim("timestamp", timestamp.ToString()), new Claim("data", "{\"UserInfo\":{\"email\":\"a@b.example\"}}") }
+                .Take(withData ? 5 : 4);
             var credentials = new SigningCredentials(new SymmetricSecurityKey(Encoding.UTF8.GetBytes(secret)), SecurityAlgorithms.HmacSha256);
             return new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(claims: claims, signingCredentials: credentials));
         }
@@ -55,6 +56,23 @@ namespace Security.Tests
 
             var stale = await Validator.VerifySecureToken(Sign(Secret, now - 600));
             Assert.Equal(9001, (int)JObject.Parse(await LoginHelper.loginLogic(stale, "a@b.example", "", "en"))["code"]);
+
+            // A signed error reply without data stays an error.
+            Assert.Equal("error", (string)JObject.Parse(await Validator.VerifySecureToken(Sign(Secret, now, "error", false)))["status"]);
+
+            // A server that does not answer gives an error reply.
+            string apiUrl = Env.ActiveAPIUrl;
+            Env.ActiveAPIUrl = "http://127.0.0.1:9/app";
+            try
+            {
+                var login = JObject.Parse(await LoginHelper.LoginUser("a@b.example", "Passw0rdX", "en"));
+                Assert.Equal("error", (string)login["status"]);
+                Assert.Equal(8000, (int)login["code"]);
+            }
+            finally
+            {
+                Env.ActiveAPIUrl = apiUrl;
+            }
         }
 
         [Fact]
@@ -64,10 +82,22 @@ namespace Security.Tests
             var app = new MainCallBackObject(null);
             string email = "user" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@test.example";
 
-            // First start: the device is registered and gets an ID.
-            var device = JObject.Parse(await RegisterHelper.registerDevice("00000000-0000-0000-0000-000000000000"));
-            Assert.Equal("success", (string)device["status"]);
-            Assert.Equal(User.UserDeviceLicenceInfo.DeviceID, (string)device["data"]["CurrentDeviceInfo"]["device_id"]);
+            // First start: the device is registered and gets an ID, kept in the registry when
+            // Device.conf cannot be written.
+            string deviceConf = Path.Combine(JalnoTecData.IGCommonDataFolder, "Device.conf");
+            File.Delete(deviceConf);
+            Directory.CreateDirectory(deviceConf);
+            try
+            {
+                var device = JObject.Parse(await RegisterHelper.registerDevice("00000000-0000-0000-0000-000000000000"));
+                Assert.Equal("success", (string)device["status"]);
+                Assert.Equal(User.UserDeviceLicenceInfo.DeviceID, (string)device["data"]["CurrentDeviceInfo"]["device_id"]);
+                Assert.Equal(User.UserDeviceLicenceInfo.DeviceID, registrylib.Regfunctions.GetRegistryValue(Microsoft.Win32.RegistryHive.CurrentUser, "SOFTWARE\\ValneLin JalnoTec", "DeviceID", Microsoft.Win32.RegistryView.Registry64));
+            }
+            finally
+            {
+                Directory.Delete(deviceConf);
+            }
 
             await app.sendCode(email, "email");
             var registered = JObject.Parse(await app.register("Test User", email, "", "Passw0rdX", "DK", "2000-01-01", api.Data.codes[email]));

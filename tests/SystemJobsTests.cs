@@ -61,6 +61,7 @@ namespace Security.Tests
                 key.SetValue("DisplayVersion", "1.2.3");
                 key.SetValue("Publisher", "Tests");
                 key.SetValue("UninstallString", script);
+                key.SetValue("SystemComponent", "0");
             }
             try
             {
@@ -94,6 +95,19 @@ namespace Security.Tests
 
             await app.upgradePackage("Git.Git", "Git");
             Assert.Equal(new[] { "Notepad++" }, JArray.Parse(await app.checkAvailableSoftwareUpdates()).Select(u => (string)u["Name"]));
+            await app.upgradeAll();
+            Assert.DoesNotContain("Notepad++", await app.checkAvailableSoftwareUpdates());
+
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", root);
+            try
+            {
+                Assert.False(await app.isWingetInstalled(), "winget that cannot be started is not installed");
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
         }
 
         [Fact]
@@ -107,18 +121,23 @@ namespace Security.Tests
             string oldDirectory = Environment.CurrentDirectory;
             var browser = (ChromiumWebBrowser)CefSettingsCallbacks.cefMain;
             browser.SetPageResult("stopSystemScan()", "00:00:02");
+            string heard = Path.Combine(root, "page.out");
+            Environment.SetEnvironmentVariable("CEF_STUB_OUTPUT", heard);
             Environment.CurrentDirectory = root;
             try
             {
                 // The page's call starts the scan and returns; the log holds the totals at its end.
                 datalib.InitializedForms.lastSystemScanLog = "";
                 await app.setSystemScannerCategories(new[] { "windows-temp" });
-                for (int wait = 0; wait < 100 && !(File.Exists(datalib.InitializedForms.lastSystemScanLog) && File.ReadAllText(datalib.InitializedForms.lastSystemScanLog).Contains("itemsFound")); wait++)
+                for (int wait = 0; wait < 100 && !(File.Exists(heard) && File.ReadAllText(heard).Contains("scanFinished()")); wait++)
                     await Task.Delay(100);
+                await Task.Delay(300);
+                Assert.DoesNotContain("scanCancelled()", File.ReadAllText(heard));
             }
             finally
             {
                 Environment.CurrentDirectory = oldDirectory;
+                Environment.SetEnvironmentVariable("CEF_STUB_OUTPUT", null);
             }
 
             var report = JObject.Parse(await app.loadSystemScan());

@@ -93,6 +93,16 @@ namespace Security.Tests
                 Assert.NotEqual("password123", (string)entry["Password"]);
                 Assert.Equal("password123", await app.getDecryptedPassword((string)entry["Password"]));
                 Assert.Equal("leaked", (string)entry["BreachStatus"]);
+                Assert.NotEqual(Hash.ComputeSha256Hash("password123"), (string)entry["PasswordHash"]);
+                Assert.NotEmpty((string)entry["PasswordHash"]);
+
+                // An entry the list skips stays in the file when the entries read are written back.
+                var stored = JArray.Parse(File.ReadAllText(PasswordManagerData.PasswordManagerFile));
+                stored[0]["BreachStatus"] = "Leaked";
+                stored.Add(new JObject { ["ID"] = Guid.NewGuid(), ["Title"] = "", ["Password"] = "kept" });
+                File.WriteAllText(PasswordManagerData.PasswordManagerFile, stored.ToString());
+                Assert.Single(JArray.Parse(await app.getPasswordManagerData()));
+                Assert.Equal(2, JArray.Parse(File.ReadAllText(PasswordManagerData.PasswordManagerFile)).Count);
                 Assert.Equal(2, await app.getLeakedAmount((string)entry["Password"], true));
                 Assert.Equal(0, await app.getPasswordStrength((string)entry["Password"], true));
                 Assert.Equal(5, await app.getPasswordStrength("Str0ng&Longer!", false));

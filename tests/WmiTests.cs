@@ -18,5 +18,14 @@ namespace Security.Tests
             string caption = File.ReadAllLines("/etc/os-release").First(l => l.StartsWith("PRETTY_NAME=")).Split('=')[1].Trim('"');
             Assert.StartsWith(caption + " (", ComputerData.CurrentOSWithVersion);
         }
+
+        [Fact]
+        public void AdapterLinkSpeedIsInMegabitsPerSecond()
+        {
+            var adapters = Newtonsoft.Json.Linq.JArray.Parse(wmilb.NetworkConfiguration.GetNetworkConfigurationInfo());
+            var nic = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+                .First(n => n.Name == (string)adapters.First(a => (double)a["LinkSpeedMbps"] > 0)["InterfaceAlias"]);
+            Assert.Equal(Math.Round(nic.Speed / 1000000.0, 2), (double)adapters.First(a => (string)a["InterfaceAlias"] == nic.Name)["LinkSpeedMbps"]);
+        }
     }
 }
