@@ -42,6 +42,8 @@ namespace MainService
         public void TestStartupAndStop(string[] args)
         {
             DebugConsole.DebugWindow.AttachConsole();
+            // Ctrl+C in the console is the stop request here.
+            Console.CancelKeyPress += (sender, e) => { e.Cancel = true; _shutdownEvent.Set(); };
             OnStart(args);
             // Simulate waiting until the service is told to stop
             _shutdownEvent.WaitOne();  // This will block, simulating the service's operation

@@ -181,6 +181,10 @@ namespace Service
                             logmanager.Logfunctions.Service_Log("ERROR", $"Process.Kill() failed for {process.ProcessName} ({process.Id}): {ex.Message}", ConsoleColor.White);
                             killFailed = true;
                         }
+                        finally
+                        {
+                            process.Dispose();
+                        }
                     }
 
                     // The pipe fallback runs only when a kill threw. Its outcome is only logged;

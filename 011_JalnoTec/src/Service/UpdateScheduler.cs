@@ -77,19 +77,21 @@ namespace Service
 
         /// <summary>
         /// Returns when the runner finishes or wait elapses, whichever comes first, and never
-        /// throws on timeout. After a timeout the runner keeps going.
+        /// throws on timeout: true once the runner has finished. After a timeout the runner keeps
+        /// going.
         /// </summary>
-        public async Task StopAsync(TimeSpan wait)
+        public async Task<bool> StopAsync(TimeSpan wait)
         {
             _cts.Cancel();
             var t = _runner;
-            if (t == null) return;
+            if (t == null) return true;
 
             var tcs = new TaskCompletionSource<bool>();
             using (var timeout = new CancellationTokenSource(wait))
             {
                 var finished = await Task.WhenAny(t, Task.Delay(Timeout.Infinite, timeout.Token)).ConfigureAwait(false);
                 if (finished == t) tcs.TrySetResult(true);
+                return finished == t;
             }
         }
 

@@ -51,9 +51,9 @@ namespace Service
                 try
                 {
                     logmanager.Logfunctions.Service_Log("DEBUG", "Stopping update scheduler", ConsoleColor.White);
-                    // Dispose runs even if the 10 seconds pass with a check still running.
-                    await _updateScheduler.StopAsync(TimeSpan.FromSeconds(10)).ConfigureAwait(false); // Wait up to 10 seconds for graceful shutdown
-                    _updateScheduler.Dispose();
+                    // A check still running after the 10 seconds keeps its scheduler undisposed.
+                    if (await _updateScheduler.StopAsync(TimeSpan.FromSeconds(10)).ConfigureAwait(false)) // Wait up to 10 seconds for graceful shutdown
+                        _updateScheduler.Dispose();
                     logmanager.Logfunctions.Service_Log("DEBUG", "Update scheduler stopped successfully", ConsoleColor.White);
                 }
                 catch (Exception ex)

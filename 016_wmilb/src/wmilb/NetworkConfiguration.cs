@@ -30,14 +30,14 @@ namespace wmilb
                                  FROM Win32_NetworkAdapterConfiguration 
                                  WHERE IPEnabled = TRUE";
 
-                var searcher = new ManagementObjectSearcher(query);
+                using var searcher = new ManagementObjectSearcher(query);
                 var collection = searcher.Get().Cast<ManagementObject>().ToList();
 
                 var adapterQuery = @"SELECT Index, Name, Description, MACAddress, NetConnectionStatus, NetConnectionID,
                                             AdapterType, PhysicalAdapter, PNPDeviceID, Speed
                                      FROM Win32_NetworkAdapter";
 
-                var adapterSearcher = new ManagementObjectSearcher(adapterQuery);
+                using var adapterSearcher = new ManagementObjectSearcher(adapterQuery);
                 var adapters = adapterSearcher.Get().Cast<ManagementObject>().ToList();
                 // Keyed by adapter Index. Rows with no Index share the key -1.
                 var adapterByIndex = new Dictionary<int, ManagementObject>();

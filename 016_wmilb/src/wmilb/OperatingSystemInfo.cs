@@ -25,8 +25,9 @@ namespace wmilb
                                      RegisteredUser, SystemDrive, ProductType, CSName, Locale, MUILanguages, FreePhysicalMemory, TotalVisibleMemorySize
                               FROM Win32_OperatingSystem";
                 using (var searcher = new ManagementObjectSearcher(query))
+                using (var results = searcher.Get())
                 {
-                    foreach (ManagementObject obj in searcher.Get())
+                    foreach (ManagementObject obj in results)
                     {
                         // Both values are parsed to local time. The UTC strings below are derived
                         // from them with ToUniversalTime.

@@ -97,7 +97,8 @@ namespace JalnoTec.Uninstaller
                     // Dependents that have the most dependents of their own are removed first.
                     // Each call passes true, so the whole dependency chain is walked.
                     foreach (var d in s.DependentServices.OrderByDescending(d => d.DependentServices.Length))
-                        DeleteService(d.ServiceName, timeout, true);
+                        using (d)
+                            DeleteService(d.ServiceName, timeout, true);
                 }
             }
 

@@ -469,11 +469,13 @@ Remove-Item $PSCommandPath -Force -ErrorAction SilentlyContinue
                         FileName = "cmd.exe",
                         Arguments = $"/C rd /s /q \"{path}\"",
                         UseShellExecute = false,
-                        CreateNoWindow = true,
-                        RedirectStandardOutput = true,
-                        RedirectStandardError = true
+                        CreateNoWindow = true
                     });
                     process?.WaitForExit(30000);
+                    // rd's output is not read, so it cannot stall on a full pipe; a folder still
+                    // there is a failure.
+                    if (Directory.Exists(path))
+                        throw new IOException("Could not delete " + path);
                 }
                 catch (Exception) { throw; }
             }
