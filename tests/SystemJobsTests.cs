@@ -177,6 +177,12 @@ namespace Security.Tests
             Assert.False(await app.deleteSystemTask("2"));
             Assert.True(await app.isAllowedNewSystemTask());
             Assert.Equal(4, JArray.Parse(await app.loadAllSystemScanTasks()).Count);
+
+            // A one-time task and a daily one due in the same pass: the one-time task runs once.
+            File.WriteAllText(tasks, "[{\"Id\":1,\"SystemscanTaskFrecuency\":\"once\",\"SystemscanTaskOnday\":\"" + DateTime.Today.ToString("yyyy-MM-dd") + "\",\"SystemscanTaskTime\":\"00:00\"}," +
+                "{\"Id\":2,\"SystemscanTaskFrecuency\":\"everyday\",\"SystemscanTaskTime\":\"00:00\"}]");
+            await LocalTaskScheduler.performSystemCleanerTasks();
+            Assert.Equal(new[] { 2 }, JArray.Parse(File.ReadAllText(tasks)).Select(t => (int)t["Id"]));
         }
 
         [Fact]
