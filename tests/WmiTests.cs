@@ -20,6 +20,15 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void UserAccountsReportTheirTypeAndPasswordAge()
+        {
+            var root = Newtonsoft.Json.Linq.JArray.Parse(wmilb.UserAccountInfo.GetAllUserAccounts()).Single(a => (string)a["Username"] == "root");
+            Assert.Equal("Normal Account", (string)root["AccountType"]);
+            long changed = long.Parse(File.ReadAllLines("/etc/shadow").First(l => l.StartsWith("root:")).Split(':')[2]);
+            Assert.Equal((DateTime.UtcNow.Date - new DateTime(1970, 1, 1).AddDays(changed)).TotalDays, (double)root["PasswordAgeDays"]);
+        }
+
+        [Fact]
         public void AdapterLinkSpeedIsInMegabitsPerSecond()
         {
             var adapters = Newtonsoft.Json.Linq.JArray.Parse(wmilb.NetworkConfiguration.GetNetworkConfigurationInfo());

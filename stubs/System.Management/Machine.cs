@@ -205,9 +205,16 @@ namespace System.Management
                         ["EstimatedChargeRemaining"] = ushort.TryParse(Read(b + "/capacity"), out ushort charge) ? charge : (ushort)0,
                         ["EstimatedRunTime"] = null, ["DesignCapacity"] = null, ["FullChargeCapacity"] = null, ["Voltage"] = null
                     }).ToList() : new List<Row>();
+                case "win32_networkloginprofile":
+                    // The password's age from the day of its last change in /etc/shadow (readable by root).
+                    return (Read("/etc/shadow") ?? "").Split('\n').Select(l => l.Split(':')).Where(f => f.Length >= 3).Select(f =>
+                    {
+                        TimeSpan age = long.TryParse(f[2], out long changed) && changed > 0 ? DateTime.UtcNow.Date - new DateTime(1970, 1, 1).AddDays(changed) : TimeSpan.MinValue;
+                        return new Row { ["Name"] = f[0], ["PasswordAge"] = age >= TimeSpan.Zero ? $"{age.Days:D8}000000.000000:000" : null };
+                    }).ToList();
                 default:
-                    // Services, drivers, sound and video devices, antivirus products, login profiles:
-                    // nothing here to answer from.
+                    // Services, drivers, sound and video devices, antivirus products: nothing here
+                    // to answer from.
                     return new Row[0];
             }
         }
