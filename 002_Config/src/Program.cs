@@ -358,16 +358,19 @@ namespace Config
         /// <param name="enable">True to set to testing; false to set to production.</param>
         private static void SetTestingEnv(bool enable)
         {
+            bool updated;
             if (enable)
             {
                 // SetConfig changes updatesFrom only if the key already exists.
-                ManageConfiguration.UpdateMainAppConfiguration("updatesFrom", "testing");
+                updated = ManageConfiguration.UpdateMainAppConfiguration("updatesFrom", "testing");
             }
             else
             {
-                ManageConfiguration.UpdateMainAppConfiguration("updatesFrom", "production");
+                updated = ManageConfiguration.UpdateMainAppConfiguration("updatesFrom", "production");
             }
-            Console.WriteLine("Testing app config key has been set to " + (enable ? "testing" : "production") + ".");
+            Console.WriteLine(updated
+                ? "Testing app config key has been set to " + (enable ? "testing" : "production") + "."
+                : "Testing app config key could not be set.");
         }
     }
 }
