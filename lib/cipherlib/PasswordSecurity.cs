@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;
@@ -90,7 +91,7 @@ namespace cipherlib
         {
             if (string.IsNullOrEmpty(password))
                 return "";
-            byte[] salt = Encoding.UTF8.GetBytes("ValneLin JalnoTec " + Encoding.UTF8.GetString(Entropy(EntropyOption.MachineSid)));
+            byte[] salt = Encoding.UTF8.GetBytes("ValneLin JalnoTec ").Concat(Entropy(EntropyOption.MachineSid)).ToArray();
             using (var pbkdf2 = new Rfc2898DeriveBytes(password, salt, HashIterations, HashAlgorithmName.SHA256))
                 return Convert.ToBase64String(pbkdf2.GetBytes(32));
         }
