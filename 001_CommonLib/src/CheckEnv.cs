@@ -10,7 +10,7 @@ namespace CommonLib
         /// "dev" and "local" (whose addresses the settings may give) choose those servers and return 1, the debug console's cue; anything
         /// else keeps the production addresses and returns 0.
         /// </summary>
-        public static int checkEnvironMent()
+        public static int checkEnvironment()
         {
             switch (Environment.GetEnvironmentVariable("IG_ACTIVEWEBAPI")?.ToLower())
             {

@@ -673,8 +673,7 @@ namespace CommonLib
                         username = Uri.UnescapeDataString(username);
                     }
 
-                    var accountJson = await FindPassword(domain, username);
-                    return accountJson;
+                    return await FindPassword(domain, username);
                 }
 
                 return "[]";
@@ -841,7 +840,7 @@ namespace CommonLib
 
             try
             {
-                var exposures = await IsPasswordLeakedCountAsync(plaintextPassword).ConfigureAwait(false);
+                var exposures = await GetPasswordLeakCountAsync(plaintextPassword).ConfigureAwait(false);
                 return exposures > 0 ? "leaked" : "clean";
             }
             catch (Exception ex)
@@ -856,7 +855,7 @@ namespace CommonLib
             Timeout = TimeSpan.FromSeconds(6)
         };
 
-        private static async Task<int> IsPasswordLeakedCountAsync(string plaintextPassword)
+        private static async Task<int> GetPasswordLeakCountAsync(string plaintextPassword)
         {
             var hash = Hash.ComputeSha1Hash(plaintextPassword ?? string.Empty);
             if (string.IsNullOrWhiteSpace(hash) || hash.Length < 6)

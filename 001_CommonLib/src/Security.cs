@@ -144,13 +144,11 @@ namespace CommonLib
 
             // TolerateQueryErrors lets the reader return what it can instead of throwing on a
             // partial query failure.
-            var query = new EventLogQuery("Security", PathType.LogName, xpath)
+            return new EventLogQuery("Security", PathType.LogName, xpath)
             {
                 ReverseDirection = true,   // newest-first is better for dashboards
                 TolerateQueryErrors = true
             };
-
-            return query;
         }
 
         private static UserAccountEvent ParseEventRecord(EventRecord eventRecord)
@@ -248,10 +246,10 @@ namespace CommonLib
                     DomainName = string.IsNullOrWhiteSpace(domain) ? "N/A" : domain,
                     LogonID = string.IsNullOrWhiteSpace(logonId) ? "N/A" : logonId,
 
-                    // Keep your existing local timestamp for backwards compatibility
+                    // Local timestamp, kept for backwards compatibility
                     Time = timestamp.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
 
-                    // Add explicit time semantics
+                    // The same time, named by its zone
                     TimestampLocal = timestamp.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
                     TimestampUtc = timestamp.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture),
 
@@ -730,10 +728,10 @@ namespace CommonLib
         public string DomainName { get; set; }
         public string LogonID { get; set; }
 
-        // existing local display timestamp
+        // local display timestamp
         public string Time { get; set; }
 
-        // explicit timestamp fields
+        // timestamp fields named by their zone
         public string TimestampUtc { get; set; }
         /// <summary>
         /// Same value as Time; both hold the local creation time.

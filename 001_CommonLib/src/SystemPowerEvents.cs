@@ -68,8 +68,6 @@ namespace CommonLib
                             var localTime = record.TimeCreated ?? DateTime.Now;
                             var utcTime = localTime.ToUniversalTime();
 
-                            var eventSpecificData = ParseEventData(record);
-
                             records.Add(new
                             {
                                 EventRecordId = record.RecordId ?? 0,
@@ -82,7 +80,7 @@ namespace CommonLib
                                 TimestampLocal = localTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
                                 TimestampUtc = utcTime.ToString("o", CultureInfo.InvariantCulture),
                                 MessageSummary = BuildMessageSummary(record),
-                                EventSpecificData = eventSpecificData,
+                                EventSpecificData = ParseEventData(record),
                                 DataVersion = "v2"
                             });
                         }

@@ -114,7 +114,7 @@ namespace JalnoTec.Forms
 
                 // Dev settings close =========================
 
-                if (CommonLib.CheckEnv.checkEnvironMent() == 1)
+                if (CommonLib.CheckEnv.checkEnvironment() == 1)
                 {
                     DebugWindow.AttachConsole();
                 }

@@ -130,7 +130,7 @@ namespace MainService
             Env.ActiveWebUIUrl = Env.ProdWebUIUrl;
             Env.ActiveAPIUrl = Env.ProdAPIUrl;
 
-            CommonLib.CheckEnv.checkEnvironMent();
+            CommonLib.CheckEnv.checkEnvironment();
             
             Logfunctions.Service_Log("DEBUG", $"API Url: {Env.ActiveAPIUrl}",System.ConsoleColor.White);
             Logfunctions.Service_Log("DEBUG", $"UI Url: {Env.ActiveWebUIUrl}",System.ConsoleColor.White);
