@@ -28,8 +28,8 @@ namespace Config
         {
             // Unlike the other readers, a missing or non-numeric value gives 0 here.
             var freq = ManageConfiguration.GetMainAppConfiguration("overrideTaskCheckFrequency");
-            if (int.TryParse(freq, out int taskrunnerchecks))
-                return taskrunnerchecks;
+            if (int.TryParse(freq, out int overrideFrequency))
+                return overrideFrequency;
             else
                 return 0;
         }

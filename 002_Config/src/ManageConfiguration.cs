@@ -51,8 +51,7 @@ namespace Config
                 var config = ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
                 // A missing key returns null, while any exception returns "". Callers must treat
                 // both as unset.
-                string ret = config.AppSettings.Settings[key]?.Value;
-                return ret;
+                return config.AppSettings.Settings[key]?.Value;
             }
             catch (Exception ex)
             {

@@ -53,8 +53,7 @@ namespace Config
                 {
                     // "/key=abc" gives ["/key", "abc"], a bare "/fix" gives a null value, and
                     // "/a=b=c" keeps only "b". Switch names are lowercased, but values are not.
-                    var parts = arg.Contains('=') ? arg.Split('=') : new[] { arg, null };
-                    return parts;
+                    return arg.Contains('=') ? arg.Split('=') : new[] { arg, null };
                 })
                 .ToDictionary(parts => parts[0].ToLower(), parts => parts[1]);
 
