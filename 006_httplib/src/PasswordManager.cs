@@ -850,7 +850,7 @@ namespace httplib
 
             try
             {
-                int count = await IsPasswordLeakedCountAsync(plaintextPassword).ConfigureAwait(false);
+                int count = await GetPasswordLeakCountAsync(plaintextPassword).ConfigureAwait(false);
                 return count > 0 ? "leaked" : "clean";
             }
             catch (Exception ex)
@@ -860,7 +860,7 @@ namespace httplib
             }
         }
 
-        public static async Task<int> IsPasswordLeakedCountAsync(string plaintextPassword)
+        public static async Task<int> GetPasswordLeakCountAsync(string plaintextPassword)
         {
             string sha1 = Hash.ComputeSha1Hash(plaintextPassword ?? string.Empty);
             if (string.IsNullOrWhiteSpace(sha1) || sha1.Length < 6)

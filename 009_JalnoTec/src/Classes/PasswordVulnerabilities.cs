@@ -34,7 +34,7 @@ namespace JalnoTec.Classes
             string password = needdecrypting ? PasswordSecurity.DecryptPassword(pwd, PasswordSecurity.EntropyOption.Shared) : pwd;
             try
             {
-                return httplib.PasswordManager.IsPasswordLeakedCountAsync(password).GetAwaiter().GetResult();
+                return httplib.PasswordManager.GetPasswordLeakCountAsync(password).GetAwaiter().GetResult();
             }
             catch (System.Exception ex)
             {
