@@ -22,8 +22,7 @@ namespace JalnoTec
                 {                    
                     // Ceiling makes any load above zero read as at least 1. For example, 0.3
                     // percent becomes 1.
-                    int _cpuUsage = (int)Math.Ceiling(Classes.SystemPerformanceCounters.Instance.CpuCounter.NextValue());
-                    return _cpuUsage;
+                    return (int)Math.Ceiling(Classes.SystemPerformanceCounters.Instance.CpuCounter.NextValue());
                 });
             }
             catch (Exception ex)
@@ -60,8 +59,7 @@ namespace JalnoTec
 
                 return await Task.Run(() =>
                 {
-                    long totalPhysicalMemory = 0;
-                    totalPhysicalMemory = (ComputerData.systemMemory / MB_DIVISOR);
+                    long totalPhysicalMemory = ComputerData.systemMemory / MB_DIVISOR;
 
                     float currentAvailableMemory = Classes.SystemPerformanceCounters.Instance.AvailableMemoryCounter.NextValue();
                     // Total memory is scaled to MB, so the counter value is compared in MB too.
@@ -90,8 +88,7 @@ namespace JalnoTec
                     // Sizes are cut to whole GB before the ratio is taken. The float cast stops
                     // integer division from giving 0. With 476 GB total and 119 free, 75 is
                     // reported.
-                    int usage = (int)Math.Round((((float)totalSize - freeSpace) / totalSize) * 100);
-                    return usage;
+                    return (int)Math.Round((((float)totalSize - freeSpace) / totalSize) * 100);
                 });
             }
             catch (Exception ex)

@@ -80,8 +80,7 @@ namespace JalnoTec
 
                 // Also stores the uptime in ComputerData for other readers.
                 ComputerData.systemUptime = WMIFunctions.GetUptime();
-                string uptimeDateTime = ComputerData.systemUptime;
-                resultItems.Add(new string[] { "Uptime", uptimeDateTime });
+                resultItems.Add(new string[] { "Uptime", ComputerData.systemUptime });
             }
             catch (Exception ex)
             {

@@ -312,9 +312,9 @@ namespace JalnoTec
                                     int start = line.LastIndexOf(" ", dotIndex) + 1;
                                     int end = line.IndexOf(" ", dotIndex);
                                     if (end == -1) end = line.Length;
-                                    string versionNumber = line.Substring(start, dotIndex - start).Trim();
-                                    string versionDecimal = line.Substring(dotIndex + 1, end - dotIndex - 1).Trim();
-                                    string id = versionNumber + "." + versionDecimal;
+                                    string beforeDot = line.Substring(start, dotIndex - start).Trim();
+                                    string afterDot = line.Substring(dotIndex + 1, end - dotIndex - 1).Trim();
+                                    string id = beforeDot + "." + afterDot;
                                     line=line.Replace(id, "");
                                     line = new string(line.Reverse().ToArray());
 

@@ -100,16 +100,16 @@ namespace JalnoTec.Classes
                     {
                         // Upper-casing before hashing makes "ab12" and "AB12" produce the same
                         // hash.
-                        var ser = serial?.Trim().ToUpperInvariant();
+                        var normalizedSerial = serial?.Trim().ToUpperInvariant();
                         // Serials made entirely of 0s or 1s, such as "00000000", do not tell
                         // drives apart, so they are skipped.
-                        if (ser.All(c => c == '0') || ser.All(c => c == '1'))
+                        if (normalizedSerial.All(c => c == '0') || normalizedSerial.All(c => c == '1'))
                         {
-                            Logfunctions.Log("DEBUG", $"Skipping invalid drive serial: {ser}", ConsoleColor.White);
+                            Logfunctions.Log("DEBUG", $"Skipping invalid drive serial: {normalizedSerial}", ConsoleColor.White);
                             continue; // Skip invalid serial
                         }
 
-                        string hashedValue = Hash.ComputeSha256Hash(ser);
+                        string hashedValue = Hash.ComputeSha256Hash(normalizedSerial);
                         Logfunctions.Log("INFO", $"Successfully retrieved and hashed drive serial", ConsoleColor.White);
                         return hashedValue;
                     }
@@ -138,10 +138,8 @@ namespace JalnoTec.Classes
                     continue;
 
                 bool isWireless = nic.NetworkInterfaceType == NetworkInterfaceType.Wireless80211;
-                bool hasInternet = false;
-
                 // Check for valid gateway
-                hasInternet = InterfaceHasInternet(nic);
+                bool hasInternet = InterfaceHasInternet(nic);
 
                 // A wireless adapter is kept even if it has no gateway.
                 if (!isWireless && !hasInternet)

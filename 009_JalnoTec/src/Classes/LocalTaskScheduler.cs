@@ -17,7 +17,7 @@ namespace JalnoTec.Classes
             var initialDelay =
                  new DateTime(now.Year, now.Month, now.Day, now.Hour, 0, 0)
                      .AddHours(1)
-                     .AddMinutes(1 * 1) - now;
+                     .AddMinutes(1) - now;
 
             //Initial check is 1hr, 1 minute
             //Override from config service

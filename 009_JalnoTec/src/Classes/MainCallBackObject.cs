@@ -83,10 +83,7 @@ namespace JalnoTec.Classes
             if (encryptedPassword != null)
             {
                 // Decrypt the password
-                string decryptedPassword = PasswordSecurity.DecryptPassword(encryptedPassword);
-
-                // return the decrypted password
-                return decryptedPassword;
+                return PasswordSecurity.DecryptPassword(encryptedPassword);
             }
             else
             {
@@ -155,8 +152,7 @@ namespace JalnoTec.Classes
         {
             try
             {
-                var response = await LoginHelper.LoginUser(username, password, lang, "0", jwttoken);
-                return response;
+                return await LoginHelper.LoginUser(username, password, lang, "0", jwttoken);
             }
             catch (Exception e)
             {
@@ -175,8 +171,7 @@ namespace JalnoTec.Classes
         {
             try
             {
-                var response = await VerifyHelper.SendCode(username, type, lang);
-                return response;
+                return await VerifyHelper.SendCode(username, type, lang);
             }
             catch (Exception e)
             {
@@ -197,8 +192,7 @@ namespace JalnoTec.Classes
         {
             try
             {
-                var response = await VerifyHelper.Verify(username, password, code, lang, type);
-                return response;
+                return await VerifyHelper.Verify(username, password, code, lang, type);
             }
             catch (Exception e)
             {
@@ -215,8 +209,7 @@ namespace JalnoTec.Classes
         {
             try
             {
-                var response = await RegisterHelper.ResetPassword(password);
-                return response;
+                return await RegisterHelper.ResetPassword(password);
             }
             catch (Exception e)
             {
@@ -479,12 +472,12 @@ namespace JalnoTec.Classes
             string plainMessage = Regex.Replace(message, "(?i)<(br\\s*/?|/p\\s*)>", "\n");
             plainMessage = Regex.Replace(plainMessage, "<.*?>", String.Empty);
 
-            bool allowNotifications = datalib.InitializedForms.snoozeMessages;
+            bool snoozed = datalib.InitializedForms.snoozeMessages;
 
             if (bypassSnooze)
-                allowNotifications = false;
+                snoozed = false;
 
-            if (!datalib.InitializedForms.disableToastNotifications && !allowNotifications)
+            if (!datalib.InitializedForms.disableToastNotifications && !snoozed)
             {
                 FrmN.Invoke(new Action(() =>
                 {
@@ -518,22 +511,22 @@ namespace JalnoTec.Classes
             {
                 try
                 {
-                    int setMultiplier = 16;
-                    int setHeightMultiplier = 39;
+                    int widthOffset = 16;
+                    int heightOffset = 39;
 
                     if (FrmN.DeviceDpi == 144)
                     {
-                        setMultiplier = 22;
-                        setHeightMultiplier = 50;
+                        widthOffset = 22;
+                        heightOffset = 50;
                     }
                     if (FrmN.DeviceDpi == 168)
                     {
-                        setMultiplier = 25;
-                        setHeightMultiplier = 65;
+                        widthOffset = 25;
+                        heightOffset = 65;
                     }
 
-                    int appWidth = setMultiplier + setWidth;
-                    int appHeight = setHeightMultiplier + setHeight;
+                    int appWidth = widthOffset + setWidth;
+                    int appHeight = heightOffset + setHeight;
                     FrmN.Size = new Size(appWidth, appHeight);
                 }
                 catch (Exception ex)
@@ -630,11 +623,9 @@ namespace JalnoTec.Classes
             }
             else
             {
-                string potentialPath = modifypath;
-
-                if (File.Exists(potentialPath))
+                if (File.Exists(modifypath))
                 {
-                    exePath = potentialPath;
+                    exePath = modifypath;
                 }
                 else
                 {
@@ -710,11 +701,9 @@ namespace JalnoTec.Classes
             }
             else
             {
-                string potentialPath = uninstallpath;
-
-                if (File.Exists(potentialPath))
+                if (File.Exists(uninstallpath))
                 {
-                    exePath = potentialPath;
+                    exePath = uninstallpath;
                 }
                 else
                 {
@@ -1090,7 +1079,7 @@ namespace JalnoTec.Classes
         /// </summary>
         public async Task<int> getLeakedAmount(string pwd, bool needdecrypting)
         {
-            return await Task.Run(() => PasswordVulnerabilities.IsPasswordLeaked(pwd, needdecrypting));
+            return await Task.Run(() => PasswordVulnerabilities.GetPasswordLeakCount(pwd, needdecrypting));
         }
 
         /// <summary>
@@ -1632,13 +1621,13 @@ namespace JalnoTec.Classes
             string response = await ChatHelper.ChatSecureToken();
             if (response == "-1" || response == "-2")
             {
-                string errorMessage = $"chatError('{response}');";
-                await CefSettingsCallbacks.cefMain.EvaluateScriptAsync(errorMessage);
+                string script = $"chatError('{response}');";
+                await CefSettingsCallbacks.cefMain.EvaluateScriptAsync(script);
             }
             if (response == "-3")
             {
-                string errorMessage = $"chatReload();";
-                await CefSettingsCallbacks.cefMain.EvaluateScriptAsync(errorMessage);
+                string script = $"chatReload();";
+                await CefSettingsCallbacks.cefMain.EvaluateScriptAsync(script);
             }
             return response;
         }

@@ -29,7 +29,7 @@ namespace JalnoTec.Classes
         /// How often the password appears in known leaks (the vault's range query); -1 when that
         /// cannot be told.
         /// </summary>
-        public static int IsPasswordLeaked(string pwd, bool needdecrypting)
+        public static int GetPasswordLeakCount(string pwd, bool needdecrypting)
         {
             string password = needdecrypting ? PasswordSecurity.DecryptPassword(pwd, PasswordSecurity.EntropyOption.Shared) : pwd;
             try

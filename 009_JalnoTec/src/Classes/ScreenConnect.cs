@@ -31,7 +31,7 @@ namespace JalnoTec.Classes
         private static readonly string SESSION_URL = Config.GetEnvironment.GetSetting("sessionUrl", "https://help.remote-desk.example/Services/PageService.ashx/GetLiveData?");
         private const string RELAY_SERVER = "relay.remote-desk.example";
         private const string PORT = "443";
-        private const string HASH = "RELAY_PUBLIC_KEY_PLACEHOLDER";
+        private const string RELAY_KEY = "RELAY_PUBLIC_KEY_PLACEHOLDER";
         private const string SC_EXE_NAME = "ScreenConnect.WindowsClient.exe";
 
         public static System.Timers.Timer timerRemote;
@@ -111,7 +111,7 @@ namespace JalnoTec.Classes
             // With SessionID "abc" the arguments end in "&s=abc&e=Support&y=Guest".
             // ParseCommandLineForSessionValue reads the ID back from "&s=", so s must stay between
             // ampersands.
-            string exeArgs = $"?h={RELAY_SERVER}&p={PORT}&k={HASH}&s={SessionID}&e=Support&y=Guest";
+            string exeArgs = $"?h={RELAY_SERVER}&p={PORT}&k={RELAY_KEY}&s={SessionID}&e=Support&y=Guest";
 
             int procId = ExecuteProcess(exePath, exeArgs, false, true, true);
 

@@ -671,10 +671,10 @@ namespace JalnoTec.Classes
         {
 
             // Only the results -1, 1 and 2 have a branch; any other value returns false.
-            int DeleteFile = IOChecks.isDeleteFile(filePath);
+            int deleteResult = IOChecks.isDeleteFile(filePath);
 
             // Check if file gets handled as an regkey and not an file
-            if (DeleteFile == -1)
+            if (deleteResult == -1)
             {
                 // Check if the file is handled as an folder (because of iterate trough the array of scanned folders)
                 if (IOChecks.isDeleteFolder(filePath) == 1)
@@ -685,18 +685,17 @@ namespace JalnoTec.Classes
                     return false;
             }
 
-            if (DeleteFile == 1)
+            if (deleteResult == 1)
             {
                 return true;
             }
-            else if (DeleteFile == 2)
+            else if (deleteResult == 2)
             {
                 // Result 2 hands the path to the privileged service over the named pipe.
                 await PipeClient.SendFunctionToPipe("DeleteFile", new string[] { filePath }, "JalnoTecServicePipe");
 
-                bool Existscheck = IOChecks.FileExists(filePath);
                 // The file counts as cleaned once the service has removed it.
-                return !Existscheck;
+                return !IOChecks.FileExists(filePath);
             }
 
             return false;

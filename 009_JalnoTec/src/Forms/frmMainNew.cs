@@ -500,14 +500,14 @@ namespace JalnoTec.Forms
 
                     miOpen.Click += Open_Click;
 
-                    MenuItem miBin = new MenuItem();
-                    miBin.Index = 1;
-                    miBin.Text = "E&xit";
+                    MenuItem miExit = new MenuItem();
+                    miExit.Index = 1;
+                    miExit.Text = "E&xit";
 
-                    miBin.Click += new System.EventHandler(this.Exit_Click);
+                    miExit.Click += new System.EventHandler(this.Exit_Click);
 
                     ContextMenu formContextMenu = new ContextMenu();
-                    formContextMenu.MenuItems.AddRange(new MenuItem[] { miOpen, miBin });
+                    formContextMenu.MenuItems.AddRange(new MenuItem[] { miOpen, miExit });
 
                     NotifyIcon TrayIcon = new NotifyIcon()
                     {
@@ -760,7 +760,7 @@ namespace JalnoTec.Forms
 
             int width = rect.Right - rect.Left;
             int height = rect.Bottom - rect.Top;
-            float aspectRatio = 912f / 713f;
+            float aspectRatio = (float)defaultWidth / defaultHeight;
 
             // Calculate the new width and height based on the aspect ratio
             int newWidth = width;
@@ -792,15 +792,15 @@ namespace JalnoTec.Forms
                     break;
             }
 
-            if (newWidth < 500)
+            if (newWidth < minWidth)
             {
-                newWidth = 500;
+                newWidth = minWidth;
                 newHeight = (int)(newWidth / aspectRatio);
             }
 
-            if (newHeight < 500)
+            if (newHeight < minHeight)
             {
-                newHeight = 500;
+                newHeight = minHeight;
                 newWidth = (int)(newHeight * aspectRatio);
             }
 
