@@ -23,7 +23,7 @@ namespace ServiceNet
 
         private const int DnsPort = 53;
         private static HashSet<string> exactDomainBlocklist = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        private static HashSet<string> exactKeywordBlocklist = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        private static HashSet<string> keywordBlocklist = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private static List<Regex> regexBlocklist = new List<Regex>();
         private static readonly ReaderWriterLockSlim blocklistLock = new ReaderWriterLockSlim();
 
@@ -79,7 +79,7 @@ namespace ServiceNet
             return WmiManager.WmiSetDnsServers(dnsServers);
         }
 
-        private static async Task ProcessQuery(UdpClient listener, byte[] bytes, IPEndPoint groupEP)
+        private static async Task ProcessQuery(UdpClient listener, byte[] bytes, IPEndPoint clientEP)
         {
             try
             {
@@ -87,13 +87,13 @@ namespace ServiceNet
                 string blockingRule = GetBlockingRule(domainName);
                 if (blockingRule != null)
                 {
-                    Logfunctions.DNSService_Log("INFO", $"Blocked domain request: {domainName} from {groupEP}. Rule: {blockingRule}", ConsoleColor.White);
-                    SendBlockedDomainResponse(listener, groupEP, bytes);
+                    Logfunctions.DNSService_Log("INFO", $"Blocked domain request: {domainName} from {clientEP}. Rule: {blockingRule}", ConsoleColor.White);
+                    SendBlockedDomainResponse(listener, clientEP, bytes);
                     return;
                 }
 
-                Logfunctions.DNSService_Log("DEBUG", $"Requested domain: {domainName} from {groupEP}", ConsoleColor.White);
-                await ForwardQueryToUpstreamDNS(listener, bytes, groupEP);
+                Logfunctions.DNSService_Log("DEBUG", $"Requested domain: {domainName} from {clientEP}", ConsoleColor.White);
+                await ForwardQueryToUpstreamDNS(listener, bytes, clientEP);
             }
             catch (Exception e)
             {
@@ -141,7 +141,7 @@ namespace ServiceNet
                 // and pattern again.
                 foreach (string keyword in settings.Keywords)
                 {
-                    exactKeywordBlocklist.Add(keyword.ToString());
+                    keywordBlocklist.Add(keyword.ToString());
                 }
 
                 foreach (string rule in settings.Domains)
@@ -248,9 +248,9 @@ namespace ServiceNet
             // string.Contains is an ordinal, case-sensitive substring test. The set's ignore-case
             // comparer affects only duplicate detection, not this match. Keywords are checked
             // before any pattern.
-            string exactKeywordMatch = exactKeywordBlocklist.FirstOrDefault(keyword => domain.Contains(keyword));
-            if (exactKeywordMatch != null)
-                return "Keyword match: " + exactKeywordMatch;
+            string keywordMatch = keywordBlocklist.FirstOrDefault(keyword => domain.Contains(keyword));
+            if (keywordMatch != null)
+                return "Keyword match: " + keywordMatch;
 
             foreach (Regex regex in regexBlocklist)
             {
@@ -323,7 +323,7 @@ namespace ServiceNet
             }
         }
 
-        private static void SendBlockedDomainResponse(UdpClient listener, IPEndPoint groupEP, byte[] requestBytes)
+        private static void SendBlockedDomainResponse(UdpClient listener, IPEndPoint clientEP, byte[] requestBytes)
         {
             try
             {
@@ -372,7 +372,7 @@ namespace ServiceNet
 
                 // Length is header, question and a 16-byte answer. For a 17-byte question: 12 + 17
                 // + 16 = 45 bytes.
-                listener.Send(responseBuffer, responseOffset + 16, groupEP);
+                listener.Send(responseBuffer, responseOffset + 16, clientEP);
             }
             catch (Exception e)
             {
