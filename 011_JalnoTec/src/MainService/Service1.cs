@@ -18,17 +18,17 @@ namespace MainService
     public class Service1 : ServiceBase
     {
 
-        // ✅ Using a ManualResetEvent to block the main thread until stop signal is received.
+        // Using a ManualResetEvent to block the main thread until stop signal is received.
         private ManualResetEvent _shutdownEvent = new ManualResetEvent(false);
-        // ✅ Async CancellationTokenSource
+        // Async CancellationTokenSource
         private CancellationTokenSource _cancellationTokenSource;
         private MLAdvisorEngine _mlAdvisorEngine;
         private Task _mlAdvisorBootstrapTask;
         private readonly TimeSpan _mlAdvisorBootstrapDelay = TimeSpan.FromSeconds(45);
-        // ✅ Flags stop no restart
+        // Flags stop no restart
         private bool stopNoRestart = false;
 
-        // Add a private field for the IContainer
+        // The designer's component container
         private System.ComponentModel.IContainer components;
 
         public Service1()
@@ -135,7 +135,7 @@ namespace MainService
             Logfunctions.Service_Log("DEBUG", $"API Url: {Env.ActiveAPIUrl}",System.ConsoleColor.White);
             Logfunctions.Service_Log("DEBUG", $"UI Url: {Env.ActiveWebUIUrl}",System.ConsoleColor.White);
 
-            // ✅ Start pinger thread
+            // Start pinger thread
             Service.ServicePinger.StartPingServer();
             Service.WatchDog.DelayedTaskCheck();
 
@@ -259,7 +259,7 @@ namespace MainService
 
 
 
-        // Override the Dispose method to include IContainer disposal
+        // Disposes the component container with the service
         protected override void Dispose(bool disposing)
         {
             if (disposing && (components != null))

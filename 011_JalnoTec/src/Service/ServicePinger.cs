@@ -13,20 +13,20 @@ namespace Service
     internal static class ServicePinger
     {
         private static Timer sendPingTimer;
-        private static bool isPingerInitialated;
+        private static bool isPingerInitialized;
 
         public static async Task StartPingServer()
         {
             try
             {
                 // Initialize the ping server if not already initialized
-                if (!isPingerInitialated)
+                if (!isPingerInitialized)
                 {
                     sendPingTimer = new Timer(Config.GetEnvironment.PingServerFrequency() * 60 * 1000);//* 60 * 1000 Convert to miliseconds
                     sendPingTimer.Elapsed += SendPingFromService;
                     sendPingTimer.AutoReset = true;
                     sendPingTimer.Enabled = true;
-                    isPingerInitialated = true;
+                    isPingerInitialized = true;
                 }
             }
             catch (Exception exception)

@@ -215,9 +215,9 @@ namespace Service
 
                 if (attempt < maxRetries)
                 {
-                    int exponentialDelay = delayMs * attempt;
-                    Logfunctions.Service_Log("INFO", $"Retrying in {exponentialDelay}ms...", ConsoleColor.White);
-                    await Task.Delay(exponentialDelay).ConfigureAwait(false);
+                    int retryDelay = delayMs * attempt;
+                    Logfunctions.Service_Log("INFO", $"Retrying in {retryDelay}ms...", ConsoleColor.White);
+                    await Task.Delay(retryDelay).ConfigureAwait(false);
                 }
                 attempt++;
             }

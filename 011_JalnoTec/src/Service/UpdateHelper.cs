@@ -96,12 +96,12 @@ namespace Service
 
                     // Fetched only after the download succeeds, and the package is checked against
                     // whatever it returns.
-                    var actualIntegrityHash = await UpdateFetcher.GetAsyncIntegrityHash(integrityUrl, maxRetries: 3, delayMs: 2000);
+                    var expectedIntegrityHash = await UpdateFetcher.GetAsyncIntegrityHash(integrityUrl, maxRetries: 3, delayMs: 2000);
 
                     logmanager.Logfunctions.Service_Log("DEBUG", "Integrity Url: " + integrityUrl, ConsoleColor.White);
-                    logmanager.Logfunctions.Service_Log("DEBUG", "Integrity hash of update package: " + actualIntegrityHash, ConsoleColor.White);
+                    logmanager.Logfunctions.Service_Log("DEBUG", "Integrity hash of update package: " + expectedIntegrityHash, ConsoleColor.White);
 
-                    if (!await UpdateFetcher.VerifyFileIntegrity(updatePackagePath, actualIntegrityHash))
+                    if (!await UpdateFetcher.VerifyFileIntegrity(updatePackagePath, expectedIntegrityHash))
                     {
                         logmanager.Logfunctions.Service_Log("ERROR", "Update package integrity check failed.", ConsoleColor.White);
                         return;
@@ -121,7 +121,7 @@ namespace Service
                     // Order matters: the current installation is copied first and the package is
                     // unzipped over it, so the package only needs the files that change. Reversing
                     // the two would put old files back over new ones.
-                    CloneDirectory(@datalib.JalnoTecData.IGexeDirectory, stagingFolder);
+                    CloneDirectory(datalib.JalnoTecData.IGexeDirectory, stagingFolder);
 
                     logmanager.Logfunctions.Service_Log("DEBUG", "Unzipping update package to " + stagingFolder, ConsoleColor.White);
                     // False if any entry failed or was blocked. The app is still running at this
@@ -216,7 +216,7 @@ namespace Service
                     // A trailing backslash would escape the closing quote in Windows argument
                     // parsing. C:\App\ would be written as "C:\App\" and read as C:\App" plus the
                     // following text, so it is trimmed to "C:\App".
-                    string normalizedOldBin = @datalib.JalnoTecData.IGexeDirectory.TrimEnd('\\');
+                    string normalizedOldBin = datalib.JalnoTecData.IGexeDirectory.TrimEnd('\\');
                     string normalizedNewBin = stagingFolder.TrimEnd('\\');
                     string updateCommandLine = $"\"{normalizedOldBin}\" \"{normalizedNewBin}\"";
 

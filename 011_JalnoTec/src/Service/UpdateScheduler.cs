@@ -86,11 +86,9 @@ namespace Service
             var t = _runner;
             if (t == null) return true;
 
-            var tcs = new TaskCompletionSource<bool>();
             using (var timeout = new CancellationTokenSource(wait))
             {
                 var finished = await Task.WhenAny(t, Task.Delay(Timeout.Infinite, timeout.Token)).ConfigureAwait(false);
-                if (finished == t) tcs.TrySetResult(true);
                 return finished == t;
             }
         }

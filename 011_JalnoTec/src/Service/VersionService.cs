@@ -21,8 +21,7 @@ namespace Service
         {
             // Taken from the assembly that defines frmMainNew, not from the executing assembly.
             Assembly assembly = Assembly.GetAssembly(typeof(JalnoTec.Forms.frmMainNew));
-            Version version = assembly.GetName().Version;
-            return version;
+            return assembly.GetName().Version;
         }
 
         /// <summary>
