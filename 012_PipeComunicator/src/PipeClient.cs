@@ -58,8 +58,7 @@ namespace PipeComunicator
 
                     await sw.WriteLineAsync(message);
 
-                    var response = await sr.ReadLineAsync();
-                    return response;
+                    return await sr.ReadLineAsync();
                 }
                 finally
                 {
@@ -96,10 +95,10 @@ namespace PipeComunicator
             if (!ElevatedPrivileges.IsUserAdmin())
             {
                 logmanager.Logfunctions.Log("DEBUG", "Sending Message " + takeAction + "_service=" + ServiceName + " to pipe JalnoTecServicePipe");
-                string pipresponse = await PipeClient.SendMessageToPipe(takeAction + "_service=" + ServiceName, "JalnoTecServicePipe");
+                string pipeResponse = await PipeClient.SendMessageToPipe(takeAction + "_service=" + ServiceName, "JalnoTecServicePipe");
                 
-                logmanager.Logfunctions.Log("DEBUG","Pipe Response: " + pipresponse);
-                if (pipresponse == takeAction+"_service_success")
+                logmanager.Logfunctions.Log("DEBUG","Pipe Response: " + pipeResponse);
+                if (pipeResponse == takeAction+"_service_success")
                 {
                     logmanager.Logfunctions.Log("INFO", "Service Reported Service " + takeAction + " Success");
                     return true;

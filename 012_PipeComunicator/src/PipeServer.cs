@@ -56,10 +56,10 @@ System.String lpWindowName );
 
             // Add access rule to allow authenticated users to read and write to the pipe
             PipeSecurity pipeSecurity = new();
-            SecurityIdentifier everyoneSID =
+            SecurityIdentifier authenticatedUsersSID =
                 new(WellKnownSidType.AuthenticatedUserSid, null);
             pipeSecurity.AddAccessRule(
-                new PipeAccessRule(everyoneSID,
+                new PipeAccessRule(authenticatedUsersSID,
                     PipeAccessRights.ReadWrite,
                     AccessControlType.Allow)
             );
@@ -226,7 +226,7 @@ System.String lpWindowName );
                 }
                 else if (result is int)
                 {
-                    return ((int)result).ToString();
+                    return result.ToString();
                 }
                 else
                 {
