@@ -40,10 +40,10 @@ namespace SecureFolder
                 using (FileStream vhdStream = File.Create(securefolder_vhdpath))
                 {
                     // Initialize the dynamic VHD
-                    var disk = Disk.InitializeDynamic(vhdStream, DiscUtils.Streams.Ownership.None, 524288000L); // 500MB in bytes
+                    var disk = Disk.InitializeDynamic(vhdStream, DiscUtils.Streams.Ownership.None, securefolder_size); // 500MB in bytes
 
                     // Initialize a partition on the VHD
-                    DiscUtils.Partitions.BiosPartitionTable.Initialize((DiscUtils.VirtualDisk)disk, DiscUtils.Partitions.WellKnownPartitionType.WindowsNtfs);
+                    DiscUtils.Partitions.BiosPartitionTable.Initialize(disk, DiscUtils.Partitions.WellKnownPartitionType.WindowsNtfs);
 
                     // Get the logical volumes of the disk
                     VolumeManager volumeManager = new VolumeManager(disk);
@@ -184,9 +184,9 @@ namespace SecureFolder
         {
             if (CheckIfVHDExists() && isAttached())
             {
-                bool disk = DetachedDisk();
+                bool stillAttached = DetachedDisk();
 
-                if (!disk)
+                if (!stillAttached)
                 {
                     if (IsValidVhd() && protectionEnabled)//if working dismounted VHD and protection is enabled
                     {

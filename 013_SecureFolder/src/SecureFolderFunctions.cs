@@ -219,15 +219,15 @@ namespace SecureFolder
 
         public static async Task<bool> checkProtectionStatus()
         {
-            var protect = SecureFolderCore.getPwdHash();
+            var pwdHash = SecureFolderCore.getPwdHash();
 
-            if (SecureFolderCore.CheckIfVHDExists() && !string.IsNullOrEmpty(protect))
+            if (SecureFolderCore.CheckIfVHDExists() && !string.IsNullOrEmpty(pwdHash))
             {
                 protectionEnabled = true;
 
-                if (!string.IsNullOrEmpty(protect))
+                if (!string.IsNullOrEmpty(pwdHash))
                 {
-                    SecureFolderPassword = protect;
+                    SecureFolderPassword = pwdHash;
                 }
 
                 return true;
