@@ -1,5 +1,5 @@
 // Stand-in for attaching a VHD as a drive through Windows' virtdisk.dll, which this machine
-// lacks: built in place of 013_SecureFolder/src/VirtualDisk.cs off Windows. Attaching copies the
+// lacks: built in place of SecureFolder/src/VirtualDisk.cs off Windows. Attaching copies the
 // VHD's NTFS volume (read through DiscUtils) into the folder "S:" below the current folder, where
 // mono looks for a path on drive S:, and detaching writes that folder back into the volume, so
 // what was put into the attached drive is in the VHD after detach and attach again.
