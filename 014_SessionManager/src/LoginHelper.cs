@@ -82,8 +82,6 @@ namespace SessionManager
 
 
             }
-            var serverData = new User.ServerResponse();
-            
             if (JsonConvert.DeserializeObject<User.ServerResponse>(responseString).Status == "error")
             {
                 return responseString;

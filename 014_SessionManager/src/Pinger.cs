@@ -19,7 +19,7 @@ namespace SessionManager
     /// </summary>
     public static class Pinger
     {
-        static bool isPingerInitialated = false;
+        static bool isPingerInitialized = false;
 
         static bool isFirstPing = true;
 
@@ -33,7 +33,7 @@ namespace SessionManager
 
                 // Nothing starts until a device ID is known; a call made earlier is ignored and
                 // must be repeated later.
-                if (isPingerInitialated == false && UserDeviceLicenceInfo.DeviceID != "")
+                if (isPingerInitialized == false && UserDeviceLicenceInfo.DeviceID != "")
                 {
                     // The first ping goes out immediately, because the timer only fires after a
                     // full interval (a frequency of 5 gives 300000 ms).
@@ -47,7 +47,7 @@ namespace SessionManager
 
                     // Set only after the timer runs, so a throw before this point leaves the flag
                     // false and a later call retries.
-                    isPingerInitialated = true;
+                    isPingerInitialized = true;
                 }
             }
             catch (Exception ex) {

@@ -218,12 +218,11 @@ namespace SessionManager
 {
     try
     {
-        // This variable holds the account email, not a device ID. With no signed-in account, a
-        // fixed placeholder address is sent instead.
-        string deviceId = UserDeviceLicenceInfo.Email;
-        if (deviceId == null)
+        // With no signed-in account, a fixed placeholder address is sent instead.
+        string email = UserDeviceLicenceInfo.Email;
+        if (email == null)
         {
-            deviceId = "noaccount@noaccount.com";
+            email = "noaccount@noaccount.com";
         }
 
         var postparams = new Dictionary<string, string>()
@@ -231,7 +230,7 @@ namespace SessionManager
             { "action", "POST" },
             { "client", Custom.Data.Client },
             { "licence_key", licencekey },
-            { "email", deviceId },
+            { "email", email },
             { "device_language", ComputerData.deviceLanguage },
             { "domain", ComputerData.connectedADDomain },
             { "ig_version", JalnoTecData.IGversion },

@@ -8,8 +8,7 @@ namespace SessionManager
         public static async Task<string> ReplyToServer(string status, string message, int code, object data = null)
         {
             var response = new { status, message, data, code };
-            string jsonString = JsonConvert.SerializeObject(response);
-            return jsonString;
+            return JsonConvert.SerializeObject(response);
         }
 
     }
