@@ -31,14 +31,14 @@ namespace wmilb
                     {
                         // Both values are parsed to local time. The UTC strings below are derived
                         // from them with ToUniversalTime.
-                        DateTime? lastBootUtc = ParseWmiDateTimeToLocal(obj["LastBootUpTime"]?.ToString());
-                        DateTime? installUtc = ParseWmiDateTimeToLocal(obj["InstallDate"]?.ToString());
+                        DateTime? lastBootLocal = ParseWmiDateTimeToLocal(obj["LastBootUpTime"]?.ToString());
+                        DateTime? installLocal = ParseWmiDateTimeToLocal(obj["InstallDate"]?.ToString());
 
                         // Local now is compared with the local boot time, so a boot 36 hours ago
                         // gives 1.5 days. A missing boot time reports 0 days.
                         DateTime now = DateTime.Now;
-                        double uptimeDays = lastBootUtc.HasValue
-                            ? Math.Round((now - lastBootUtc.Value).TotalDays, 2)
+                        double uptimeDays = lastBootLocal.HasValue
+                            ? Math.Round((now - lastBootLocal.Value).TotalDays, 2)
                             : 0;
 
                         double totalMemoryKb = obj["TotalVisibleMemorySize"] != null
@@ -62,10 +62,10 @@ namespace wmilb
                             OSArchitecture = obj["OSArchitecture"] == null ? "" : obj["OSArchitecture"].ToString(),
                             BuildNumber = obj["BuildNumber"] == null ? "" : obj["BuildNumber"].ToString(),
                             SerialNumber = obj["SerialNumber"] == null ? "" : obj["SerialNumber"].ToString(),
-                            LastBootTimeLocal = lastBootUtc.HasValue ? lastBootUtc.Value.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) : "Unknown",
-                            LastBootTimeUtc = lastBootUtc.HasValue ? lastBootUtc.Value.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture) : "",
-                            InstallDateLocal = installUtc.HasValue ? installUtc.Value.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) : "Unknown",
-                            InstallDateUtc = installUtc.HasValue ? installUtc.Value.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture) : "",
+                            LastBootTimeLocal = lastBootLocal.HasValue ? lastBootLocal.Value.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) : "Unknown",
+                            LastBootTimeUtc = lastBootLocal.HasValue ? lastBootLocal.Value.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture) : "",
+                            InstallDateLocal = installLocal.HasValue ? installLocal.Value.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) : "Unknown",
+                            InstallDateUtc = installLocal.HasValue ? installLocal.Value.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture) : "",
                             Manufacturer = obj["Manufacturer"] == null ? "" : obj["Manufacturer"].ToString(),
                             RegisteredUser = obj["RegisteredUser"] == null ? "" : obj["RegisteredUser"].ToString(),
                             ComputerName = obj["CSName"] == null ? "" : obj["CSName"].ToString(),

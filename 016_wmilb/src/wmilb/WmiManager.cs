@@ -70,15 +70,15 @@ namespace wmilb
 
                         // A ReturnValue of 0 from SetDNSServerSearchOrder means success. Any other
                         // value is logged as the error code.
-                        var outParams = (uint)networkAdapter.InvokeMethod("SetDNSServerSearchOrder", inParams, null)["ReturnValue"];
-                        if (outParams == 0)
+                        var returnValue = (uint)networkAdapter.InvokeMethod("SetDNSServerSearchOrder", inParams, null)["ReturnValue"];
+                        if (returnValue == 0)
                         {
                             Logfunctions.DNSService_Log("INFO", $"Successfully updated DNS settings for {networkAdapter["Description"]}", ConsoleColor.White);
                             return true;
                         }
                         else
                         {
-                            Logfunctions.DNSService_Log("ERROR", $"Failed to update DNS settings for {networkAdapter["Description"]}. Error code: {outParams}", ConsoleColor.White);
+                            Logfunctions.DNSService_Log("ERROR", $"Failed to update DNS settings for {networkAdapter["Description"]}. Error code: {returnValue}", ConsoleColor.White);
                             return false;
                         }
                     }
